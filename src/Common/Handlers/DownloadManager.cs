@@ -1,0 +1,49 @@
+using acad_mivovo.Common.Settings;
+using acad_mivovo.Localizations;
+using acad_mivovo.Common.Controls;
+using System.Security.Cryptography;
+using gis.cuzk.ph;
+using acad_mivovo.Common;
+
+using GrxCAD.DatabaseServices;
+using GrxCAD.Runtime;
+using GrxCAD.Geometry;
+using cad = GrxCAD.EditorInput.Editor;
+using doc = GrxCAD.ApplicationServices.Document;
+using acad = GrxCAD.ApplicationServices.Application;
+
+namespace acad_mivovo.Common.Handlers
+{
+    /// <summary>
+    /// Typ nástroje aplikace BIM Tools
+    /// </summary>
+    public enum AppToolType
+    {
+        /// <summary>
+        /// Katastrální mapa
+        /// </summary>
+        Cadastre,
+        /// <summary>
+        /// Nástroje datové sady RÚIAN VFK
+        /// </summary>
+        Vfk,
+        /// <summary>
+        /// Krovový plán
+        /// </summary>
+        Detail,
+        /// <summary>
+        /// Korupe DIBAVOD dibavod.cz
+        /// </summary>
+        Sandwich,
+        /// <summary>
+        /// Nově přidané nástroje
+        /// </summary>
+        Update
+    }
+
+    /// <summary>
+    /// Follows the standard sender and arguments event signature, so any handler method with this
+    /// shape can subscribe.
+    /// </summary>
+    public delegate void FileDownloadedEventHandler(object sender, FileDownloadedArgs e);
+}

@@ -1,0 +1,39 @@
+using System.Drawing.Drawing2D;
+using System.Windows.Forms;
+using acad_mivovo.Localizations;
+using acad_mivovo.Common.Settings;
+using acad_mivovo.Common.Controls;
+using bimgis.cuzk.ph;
+using gis.cuzk.ph;
+
+
+using GrxCAD.DatabaseServices;
+using GrxCAD.Geometry;
+using GrxCAD.ApplicationServices;
+using GrxCAD.Runtime;
+using acad = GrxCAD.ApplicationServices.Application;
+using doc = GrxCAD.ApplicationServices.Document;
+
+namespace acad_mivovo.Common
+{
+    /// <summary>
+    /// Rozhraní generátoru pro vykreslení stažených dat do výkresu
+    /// </summary>
+    internal interface IGenerator
+    {
+        /// <summary>
+        /// Vykreslení staženého souboru do cílového výkresu
+        /// </summary>
+        /// <param name="targetDoc">cílový výkres</param>
+        /// <param name="downloadedFile">cesta ke staženému souboru</param>
+        /// <param name="xmlFile">cesta k xml souboru</param>
+        /// <param name="pf">formulář průběhu</param>
+        void Generate(doc targetDoc, string downloadedFile, string xmlFile, ProgressForm pf);
+
+        /// <summary>
+        /// Zobrazení zprávy v cílovém výkresu
+        /// </summary>
+        /// <param name="targetDoc">cílový výkres</param>
+        void ShowMessage(doc targetDoc);
+    }
+}

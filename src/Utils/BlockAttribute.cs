@@ -1,0 +1,19 @@
+using GrxCAD.DatabaseServices;
+
+namespace acad_mivovo.Utils
+{
+	/// <summary>
+	/// Describes one attribute definition to be created in a block.
+	/// </summary>
+	public class BlockAttribute
+	{
+		public string Prompt { get; set; }
+		public string Tag { get; set; }
+		public string Text { get; set; }
+		public Field Field { get; set; }
+		public bool IsHidden { get; set; }
+		public bool AbsolutelyHidden { get; set; }
+		public double TextHeight { get; set; }
+		public double WidthFactor { get; set; }
+	}
+}
