@@ -23,7 +23,7 @@ namespace acad_mivovo
     /// </summary>
     public class MainCommands
     {
-        private string rootUrl = "https://www.cadcatalog.example/";
+        private string rootUrl = GetRootUrl("https://www.cadcatalog.example/");
         private string roomBlockName = "BT_mistnost_popisek";
 
         /// <summary>
@@ -213,6 +213,29 @@ namespace acad_mivovo
         }
 
         /// <summary>
+        /// room tag for a closed polyline
+        /// </summary>
+        [CommandMethod("mistnost", CommandFlags.Modal)]
+        public void RoomTag()
+        {
+            SetLocaleCulture();
+            Document doc = GrxCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
+
+            PromptEntityOptions opt = new PromptEntityOptions("\n" + Strings.PromptSelectRoomCurve);
+            opt.AllowNone = false;
+            PromptEntityResult per = doc.Editor.GetEntity(opt);
+            if (per.Status != PromptStatus.OK) return;
+            try
+            {
+                new acad_mivovo.Room.RoomManager(roomBlockName).InsertRoomTag(doc, per.ObjectId, roomBlockName);
+            }
+            catch (System.Exception er)
+            {
+                doc.Editor.WriteMessage(Strings.ErrDuringGen + ":\n" + er.Message + "\n");
+            }
+        }
+
+        /// <summary>
         /// form for setting
         /// </summary>
         [CommandMethod("btnastav", CommandFlags.Modal)]
@@ -222,6 +245,23 @@ namespace acad_mivovo
             GrxCAD.ApplicationServices.Application.ShowModalDialog(
                 GrxCAD.ApplicationServices.Application.MainWindow.Handle,
                 new acad_mivovo.Setting.SettingForm());
+        }
+
+        /// <summary>
+        /// Catalogue address: [Settings] CatalogUrl in config.ini beside the plug-in, else the default
+        /// </summary>
+        private static string GetRootUrl(string defaultUrl)
+        {
+            string iniPath = Settings.Instance.CurrentAssemblyDir + "config.ini";
+            if (File.Exists(iniPath))
+            {
+                var iniFile = new IniFile(iniPath);
+                if (iniFile.KeyExists("CatalogUrl", "Settings"))
+                {
+                    return iniFile.Read("CatalogUrl", "Settings");
+                }
+            }
+            return defaultUrl;
         }
 
         /// <summary>

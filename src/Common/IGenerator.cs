@@ -1,10 +1,7 @@
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
 using acad_mivovo.Localizations;
-using acad_mivovo.Common.Settings;
 using acad_mivovo.Common.Controls;
-using bimgis.cuzk.ph;
-using gis.cuzk.ph;
 
 
 using GrxCAD.DatabaseServices;

@@ -38,7 +38,7 @@ namespace acad_mivovo.Room
 
         public void InsertRoomTag(Document doc, ObjectId curveId, string blockName)
         {
-            var plgCnv = Settings.Default;
+            var plgCnv = Properties.Settings.Default;
             using (Transaction tx = doc.Database.TransactionManager.StartTransaction())
             {
                 var pl = tx.GetObject(curveId, OpenMode.ForRead) as Polyline;
@@ -177,7 +177,7 @@ namespace acad_mivovo.Room
             ObjectId layerId,
             ObjectId textStyleId) 
         {
-            var plgCnv = Settings.Default;
+            var plgCnv = Properties.Settings.Default;
             // The block name carries the scale; for example scale 50 gives a name ending in "_50".
             blockName = $"{blockName}_{plgCnv.Scale}";
             ObjectId blockId = ObjectId.Null;

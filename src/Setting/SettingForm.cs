@@ -38,7 +38,7 @@ namespace acad_mivovo.Setting
 
 		private void SettingForm_Load(object sender, EventArgs e)
 		{
-			Settings settings = Settings.Default;
+			Properties.Settings settings = Properties.Settings.Default;
 
 			Icon = Resources.settings;
 			Text = "SolveRia Tools | " + Localizations.Strings.Settings;
@@ -91,7 +91,7 @@ namespace acad_mivovo.Setting
 
 		private void btnSave_Click(object sender, EventArgs e)
 		{
-			Settings settings = Settings.Default;
+			Properties.Settings settings = Properties.Settings.Default;
 			try
 			{
 				settings.Font = (string)cbbFonts.SelectedItem;

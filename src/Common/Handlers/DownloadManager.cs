@@ -1,9 +1,8 @@
-using acad_mivovo.Common.Settings;
 using acad_mivovo.Localizations;
 using acad_mivovo.Common.Controls;
 using System.Security.Cryptography;
-using gis.cuzk.ph;
 using acad_mivovo.Common;
+using CefSharp;
 
 using GrxCAD.DatabaseServices;
 using GrxCAD.Runtime;
@@ -46,4 +45,39 @@ namespace acad_mivovo.Common.Handlers
     /// shape can subscribe.
     /// </summary>
     public delegate void FileDownloadedEventHandler(object sender, FileDownloadedArgs e);
+
+    /// <summary>
+    /// Stažený soubor
+    /// </summary>
+    public class FileDownloadedArgs
+    {
+        public string DownloadedFile { get; set; }
+    }
+
+    /// <summary>
+    /// Obsluha stahování prohlížeče: ukládá do složky souborů a hlásí dokončené stažení
+    /// </summary>
+    public class DownloadManager : IDownloadHandler
+    {
+        public event FileDownloadedEventHandler FileDownloaded;
+
+        public void OnBeforeDownload(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IBeforeDownloadCallback callback)
+        {
+            if (!callback.IsDisposed)
+            {
+                using (callback)
+                {
+                    callback.Continue(Settings.Instance.FilesDir + downloadItem.SuggestedFileName, false);
+                }
+            }
+        }
+
+        public void OnDownloadUpdated(IWebBrowser chromiumWebBrowser, IBrowser browser, DownloadItem downloadItem, IDownloadItemCallback callback)
+        {
+            if (downloadItem.IsComplete)
+            {
+                FileDownloaded?.Invoke(this, new FileDownloadedArgs() { DownloadedFile = downloadItem.FullPath });
+            }
+        }
+    }
 }

@@ -3,13 +3,13 @@ using GrxCAD.DatabaseServices;
 using GrxCAD.EditorInput;
 using GrxCAD.Geometry;
 
-namespace acad_mivovo.Room
+namespace acad_mivovo.Common
 {
     /// <summary>
     /// Drags a room tag block reference into place; the attribute references are rebuilt from their
     /// definitions on every update so they follow the block.
     /// </summary>
-    public class RoomJig : EntityJig
+    public class BlockEntityJig : EntityJig
     {
         #region Private fields
 
@@ -26,7 +26,7 @@ namespace acad_mivovo.Room
 
         #region Contructors
 
-        public RoomJig(Matrix3d ucs, Transaction tx, BlockReference br, System.Collections.Generic.Dictionary<ObjectId, ObjectId> atts) : base(br)
+        public BlockEntityJig(Matrix3d ucs, Transaction tx, BlockReference br, System.Collections.Generic.Dictionary<ObjectId, ObjectId> atts) : base(br)
         {
             this.ucs = ucs;
             this.pos = br.Position;
@@ -111,8 +111,9 @@ namespace acad_mivovo.Room
         #endregion
 
         #region Other methods
-        public PromptStatus Run(Document doc)
+        public PromptStatus Run()
         {
+            Document doc = Application.DocumentManager.MdiActiveDocument;
             if (doc == null)
             {
                 return PromptStatus.Error;
