@@ -25,6 +25,8 @@ namespace Tests
                 Host.Load("[Settings]\nLanguage=xyz\n");
                 Assert.Equal("cs", App.lang);
                 Assert.Contains("SOLVERIA_CS", MenuGroups());
+                Assert.True(CefSharp.Cef.IsInitialized);
+                Assert.Equal("1", Settings.Instance.CefSettings.CefCommandLineArgs["no-proxy-server"]);
 
                 File.Delete(Path.Combine(Host.PluginDir, "config.ini"));
                 ((IExtensionApplication)new App()).Initialize();

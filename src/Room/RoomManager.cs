@@ -76,7 +76,7 @@ namespace acad_mivovo.Room
                 ObjectId tagLayerId = laman.CreateLayer(
                     doc,
                     "BT_" + Localizations.Strings.RoomTagBlock,
-                    Color.FromColorIndex(ColorMethod.ByLayer, 131),
+                    Color.FromColorIndex(ColorMethod.ByAci, 131),
                     LineWeight.LineWeight015);
 
                 // Create the tag block, only once per scale

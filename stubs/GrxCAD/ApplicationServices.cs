@@ -15,24 +15,11 @@ namespace GrxCAD.ApplicationServices
 {
     public static class Application
     {
-        private static readonly object sync = new object();
-        private static DocumentCollection documentManager;
         private static readonly GcadApplicationImpl acadApplication = new GcadApplicationImpl();
         private static readonly Window mainWindow = new Window(IntPtr.Zero);
         private static LineSource lineSource;
-        private static bool messagePumpFailed;
-        private static bool messagePumped;
 
-        public static DocumentCollection DocumentManager
-        {
-            get
-            {
-                lock (sync)
-                {
-                    return documentManager ?? (documentManager = new DocumentCollection());
-                }
-            }
-        }
+        public static DocumentCollection DocumentManager { get; } = new DocumentCollection();
 
         /// <summary>The COM application object; cast it to GcadApplication.</summary>
         public static object AcadApplication => acadApplication;
@@ -44,16 +31,12 @@ namespace GrxCAD.ApplicationServices
         /// <summary>Loads a menu file as a menu group named after the file, in capitals.</summary>
         public static void LoadPartialMenu(string file)
         {
-            if (string.IsNullOrEmpty(file) || !File.Exists(file))
+            if (!File.Exists(file))
             {
                 throw new System.Exception("eFileNotFound: " + file);
             }
-            string name = FileName(file);
-            int dot = name.LastIndexOf('.');
-            if (dot > 0)
-            {
-                name = name.Substring(0, dot);
-            }
+            string name = file.Substring(Math.Max(file.LastIndexOf('\\'), file.LastIndexOf('/')) + 1);
+            name = name.Substring(0, name.LastIndexOf('.'));
             acadApplication.Groups.Add(new MenuGroupImpl(name.ToUpperInvariant(), file));
         }
 
@@ -68,25 +51,11 @@ namespace GrxCAD.ApplicationServices
             return form.ShowDialog();
         }
 
-        /// <summary>ROAMABLEROOTPREFIX is a folder under this user's application data; other names give null.</summary>
+        /// <summary>ROAMABLEROOTPREFIX, the one variable asked for: a folder under this user's application data.</summary>
         public static object GetSystemVariable(string name)
         {
-            if (string.Equals(name, "ROAMABLEROOTPREFIX", StringComparison.OrdinalIgnoreCase))
-            {
-                string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CAD", "R1");
-                try
-                {
-                    Directory.CreateDirectory(root);
-                }
-                catch (IOException)
-                {
-                }
-                catch (UnauthorizedAccessException)
-                {
-                }
-                return root + Path.DirectorySeparatorChar;
-            }
-            return null;
+            string root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "CAD", "R1");
+            return root + Path.DirectorySeparatorChar;
         }
 
         /// <summary>
@@ -95,47 +64,13 @@ namespace GrxCAD.ApplicationServices
         /// </summary>
         public static string ReadLine()
         {
-            LineSource source;
-            lock (sync)
+            TextReader input = Console.In;
+            if (lineSource == null || !ReferenceEquals(lineSource.Reader, input))
             {
-                TextReader input = Console.In;
-                if (lineSource == null || !ReferenceEquals(lineSource.Reader, input))
-                {
-                    // Console.In was replaced (Console.SetIn): lines queued from the old reader are dropped.
-                    lineSource = new LineSource(input);
-                }
-                source = lineSource;
+                // Console.In was replaced (Console.SetIn): lines queued from the old reader are dropped.
+                lineSource = new LineSource(input);
             }
-            return source.Next();
-        }
-
-        internal static void PumpMessages()
-        {
-            if (messagePumpFailed)
-            {
-                return;
-            }
-            try
-            {
-                System.Windows.Forms.Application.DoEvents();
-                messagePumped = true;
-            }
-            catch (System.Exception e) when (!messagePumped || e is TypeInitializationException)
-            {
-                // WinForms cannot start (no display): there is no message loop to keep turning.
-                messagePumpFailed = true;
-            }
-            catch (System.Exception e)
-            {
-                // A window's handler failed; the command line goes on, as in the host.
-                Console.Error.WriteLine(e);
-            }
-        }
-
-        private static string FileName(string path)
-        {
-            int cut = Math.Max(path.LastIndexOf('\\'), path.LastIndexOf('/'));
-            return cut >= 0 ? path.Substring(cut + 1) : path;
+            return lineSource.Next();
         }
 
         /// <summary>Reads lines of one reader on a background thread into a queue.</summary>
@@ -161,29 +96,19 @@ namespace GrxCAD.ApplicationServices
                     {
                         return line;
                     }
-                    PumpMessages();
+                    System.Windows.Forms.Application.DoEvents();
                 }
                 return null;
             }
 
             private void ReadAll()
             {
-                try
+                string line;
+                while ((line = Reader.ReadLine()) != null)
                 {
-                    string line;
-                    while ((line = Reader.ReadLine()) != null)
-                    {
-                        lines.Add(line);
-                    }
+                    lines.Add(line);
                 }
-                catch (System.Exception)
-                {
-                    // A closed or failing reader ends the input.
-                }
-                finally
-                {
-                    lines.CompleteAdding();
-                }
+                lines.CompleteAdding();
             }
         }
     }

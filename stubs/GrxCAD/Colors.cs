@@ -6,7 +6,6 @@ namespace GrxCAD.Colors
 {
     public enum ColorMethod
     {
-        ByLayer = 192,
         ByColor = 194,
         ByAci = 195
     }
@@ -31,13 +30,8 @@ namespace GrxCAD.Colors
             return new Color(ColorMethod.ByColor, 0, red, green, blue);
         }
 
-        /// <summary>An index colour; with ByLayer the index is not kept, as in the host (256).</summary>
         public static Color FromColorIndex(ColorMethod colorMethod, short colorIndex)
         {
-            if (colorMethod == ColorMethod.ByLayer)
-            {
-                return new Color(ColorMethod.ByLayer, 256, 0, 0, 0);
-            }
             return new Color(ColorMethod.ByAci, colorIndex, 0, 0, 0);
         }
 
@@ -47,8 +41,6 @@ namespace GrxCAD.Colors
             {
                 case ColorMethod.ByColor:
                     return string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", red, green, blue);
-                case ColorMethod.ByLayer:
-                    return "bylayer";
                 default:
                     return "aci " + index.ToString(CultureInfo.InvariantCulture);
             }
@@ -62,17 +54,6 @@ namespace GrxCAD.GraphicsInterface
     {
         public FontDescriptor(string typeFace, bool bold, bool italic, int characterSet, int pitchAndFamily)
         {
-            TypeFace = typeFace;
-            Bold = bold;
-            Italic = italic;
-            CharacterSet = characterSet;
-            PitchAndFamily = pitchAndFamily;
         }
-
-        public string TypeFace { get; }
-        public bool Bold { get; }
-        public bool Italic { get; }
-        public int CharacterSet { get; }
-        public int PitchAndFamily { get; }
     }
 }

@@ -91,7 +91,7 @@ namespace GrxCAD.DatabaseServices
     }
 
     /// <summary>Refers to one database-resident object.</summary>
-    public struct ObjectId : IEquatable<ObjectId>
+    public struct ObjectId
     {
         private readonly DBObject target;
 
@@ -105,25 +105,12 @@ namespace GrxCAD.DatabaseServices
         public bool IsNull => target == null;
 
         /// <summary>A number unique to the object, as field codes use it (_ObjId).</summary>
-        public IntPtr OldIdPtr => target == null ? IntPtr.Zero : target.idPtr;
+        public IntPtr OldIdPtr => target.idPtr;
 
         internal DBObject Target => target;
 
         public DBObject GetObject(OpenMode mode)
         {
-            return Open(false);
-        }
-
-        internal DBObject Open(bool openErased)
-        {
-            if (target == null)
-            {
-                throw new Exception("eNullObjectId");
-            }
-            if (target.erased && !openErased)
-            {
-                throw new Exception("eWasErased");
-            }
             return target;
         }
 
@@ -137,24 +124,14 @@ namespace GrxCAD.DatabaseServices
             return !ReferenceEquals(a.target, b.target);
         }
 
-        public bool Equals(ObjectId other)
-        {
-            return ReferenceEquals(target, other.target);
-        }
-
         public override bool Equals(object obj)
         {
-            return obj is ObjectId other && Equals(other);
+            return obj is ObjectId other && this == other;
         }
 
         public override int GetHashCode()
         {
-            return target == null ? 0 : target.idPtr.GetHashCode();
-        }
-
-        public override string ToString()
-        {
-            return "(" + OldIdPtr.ToInt64().ToString(CultureInfo.InvariantCulture) + ")";
+            return target.idPtr.GetHashCode();
         }
     }
 
@@ -163,8 +140,6 @@ namespace GrxCAD.DatabaseServices
         private readonly List<ObjectId> ids = new List<ObjectId>();
 
         public int Count => ids.Count;
-
-        public ObjectId this[int index] => ids[index];
 
         public int Add(ObjectId value)
         {
@@ -187,11 +162,9 @@ namespace GrxCAD.DatabaseServices
         }
     }
 
-    /// <summary>Source id to destination id, filled by WblockCloneObjects.</summary>
+    /// <summary>Source id to destination id; no caller reads it, so the stand-in keeps none.</summary>
     public sealed class IdMapping : IDisposable
     {
-        internal readonly Dictionary<ObjectId, ObjectId> Map = new Dictionary<ObjectId, ObjectId>();
-
         public void Dispose()
         {
         }
@@ -202,18 +175,16 @@ namespace GrxCAD.DatabaseServices
         private static long lastIdPtr = 0x7A000000;
 
         internal Database database;
-        internal DBObject owner;
         internal long handle;
         internal IntPtr idPtr;
         internal bool erased;
         private DBDictionary extensionDictionary;
-        internal List<ObjectContext> contexts = new List<ObjectContext>();
 
         internal DBObject()
         {
         }
 
-        public ObjectId ObjectId => database == null ? ObjectId.Null : new ObjectId(this);
+        public ObjectId ObjectId => new ObjectId(this);
 
         public ObjectId Id => ObjectId;
 
@@ -221,18 +192,12 @@ namespace GrxCAD.DatabaseServices
 
         public Database Database => database;
 
-        public ObjectId ExtensionDictionary =>
-            extensionDictionary == null || extensionDictionary.erased ? ObjectId.Null : extensionDictionary.ObjectId;
+        public ObjectId ExtensionDictionary => extensionDictionary == null ? ObjectId.Null : extensionDictionary.ObjectId;
 
         public void CreateExtensionDictionary()
         {
-            RequireDatabase();
-            if (ExtensionDictionary.IsNull)
-            {
-                var dictionary = new DBDictionary();
-                extensionDictionary = dictionary;
-                database.AddObject(dictionary, this);
-            }
+            extensionDictionary = new DBDictionary();
+            database.AddObject(extensionDictionary);
         }
 
         public void UpgradeOpen()
@@ -245,16 +210,12 @@ namespace GrxCAD.DatabaseServices
 
         public void Erase(bool erasing)
         {
-            RequireDatabase();
             erased = erasing;
         }
 
+        /// <summary>The stand-in draws nothing, so annotation scales change nothing.</summary>
         public void AddContext(ObjectContext context)
         {
-            if (context != null && !contexts.Contains(context))
-            {
-                contexts.Add(context);
-            }
         }
 
         /// <summary>Nothing to free: the object stays in (or out of) its database as it is.</summary>
@@ -262,47 +223,16 @@ namespace GrxCAD.DatabaseServices
         {
         }
 
-        internal void RequireDatabase()
-        {
-            if (database == null)
-            {
-                throw new Exception("eNoDatabase: the object is not in a database");
-            }
-        }
-
-        internal void Attach(Database db, DBObject newOwner, long newHandle)
+        internal void Attach(Database db, long newHandle)
         {
             database = db;
-            owner = newOwner;
             handle = newHandle;
             idPtr = new IntPtr(Interlocked.Add(ref lastIdPtr, 16));
-            erased = false;
-        }
-
-        /// <summary>Makes a memberwise copy a non-resident object of its own.</summary>
-        internal void Detach()
-        {
-            database = null;
-            owner = null;
-            handle = 0;
-            idPtr = IntPtr.Zero;
-            erased = false;
-            extensionDictionary = null;
-            contexts = new List<ObjectContext>(contexts);
         }
 
         /// <summary>Called once the object has its id, so it can add the objects it holds.</summary>
         internal virtual void OnAddedToDatabase()
         {
-        }
-
-        /// <summary>Called when an object this one holds leaves the database.</summary>
-        internal virtual void RemoveChild(DBObject child)
-        {
-            if (ReferenceEquals(extensionDictionary, child))
-            {
-                extensionDictionary = null;
-            }
         }
     }
 
@@ -323,34 +253,23 @@ namespace GrxCAD.DatabaseServices
 
         internal Transaction Top => open.Count == 0 ? null : open[open.Count - 1];
 
-        internal bool IsTracked(DBObject obj)
-        {
-            return open.Any(t => t.Tracks(obj));
-        }
-
         /// <summary>Removes the transaction from the open ones; returns the one it was nested in.</summary>
         internal Transaction Close(Transaction transaction)
         {
-            int index = open.IndexOf(transaction);
-            if (index < 0)
-            {
-                return null;
-            }
-            open.RemoveAt(index);
-            return index > 0 ? open[index - 1] : null;
+            open.Remove(transaction);
+            return Top;
         }
     }
 
     /// <summary>
     /// Keeps the objects added to the database while it is the innermost open transaction. Commit
     /// hands them to the enclosing transaction (so an outer abort still takes them back, as in the
-    /// host); Abort, or Dispose without Commit, removes them from the database.
+    /// host); Abort, or Dispose without Commit, erases them.
     /// </summary>
     public sealed class Transaction : IDisposable
     {
         private readonly TransactionManager manager;
         private readonly List<DBObject> added = new List<DBObject>();
-        private readonly HashSet<DBObject> addedSet = new HashSet<DBObject>();
         private bool ended;
 
         internal Transaction(TransactionManager manager)
@@ -360,33 +279,21 @@ namespace GrxCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
-            return id.Open(false);
+            return id.Target;
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
-            return id.Open(openErased);
+            return id.Target;
         }
 
+        /// <summary>Nothing to do: the object was taken on when it was added to the database.</summary>
         public void AddNewlyCreatedDBObject(DBObject obj, bool add)
         {
-            if (obj == null)
-            {
-                throw new ArgumentNullException(nameof(obj));
-            }
-            obj.RequireDatabase();
-            if (add && !manager.IsTracked(obj))
-            {
-                Track(obj);
-            }
         }
 
         public void Commit()
         {
-            if (ended)
-            {
-                throw new Exception("eNoActiveTransactions: the transaction has already ended");
-            }
             ended = true;
             Transaction parent = manager.Close(this);
             if (parent != null)
@@ -406,10 +313,9 @@ namespace GrxCAD.DatabaseServices
             }
             ended = true;
             manager.Close(this);
-            for (int i = added.Count - 1; i >= 0; i--)
+            foreach (DBObject obj in added)
             {
-                DBObject obj = added[i];
-                obj.database?.RemoveObject(obj);
+                obj.erased = true;
             }
         }
 
@@ -420,15 +326,7 @@ namespace GrxCAD.DatabaseServices
 
         internal void Track(DBObject obj)
         {
-            if (addedSet.Add(obj))
-            {
-                added.Add(obj);
-            }
-        }
-
-        internal bool Tracks(DBObject obj)
-        {
-            return addedSet.Contains(obj);
+            added.Add(obj);
         }
     }
 
@@ -445,8 +343,8 @@ namespace GrxCAD.DatabaseServices
         private readonly TextStyleTableRecord standardStyle;
 
         /// <summary>
-        /// Every database starts with the tables, model and paper space, layer "0" and style
-        /// "Standard" that any drawing has; ReadDwgFile adds a file's contents to them.
+        /// Every database starts with the tables, model space, layer "0" and style "Standard" that
+        /// any drawing has; ReadDwgFile adds a file's contents to them.
         /// </summary>
         public Database(bool buildDefaultDrawing, bool noDocument)
         {
@@ -454,22 +352,20 @@ namespace GrxCAD.DatabaseServices
             ObjectContextManager = new ObjectContextManager();
 
             blockTable = new BlockTable();
-            AddObject(blockTable, null);
+            AddObject(blockTable);
             layerTable = new LayerTable();
-            AddObject(layerTable, null);
+            AddObject(layerTable);
             textStyleTable = new TextStyleTable();
-            AddObject(textStyleTable, null);
+            AddObject(textStyleTable);
             tableStyleDictionary = new DBDictionary();
-            AddObject(tableStyleDictionary, null);
+            AddObject(tableStyleDictionary);
 
             modelSpace = new BlockTableRecord { Name = BlockTableRecord.ModelSpace };
             blockTable.Add(modelSpace);
-            blockTable.Add(new BlockTableRecord { Name = "*Paper_Space" });
             layerZero = new LayerTableRecord { Name = "0" };
             layerTable.Add(layerZero);
-            standardStyle = new TextStyleTableRecord { Name = "Standard", TextSize = 0 };
+            standardStyle = new TextStyleTableRecord { Name = "Standard" };
             textStyleTable.Add(standardStyle);
-            tableStyleDictionary.SetAt("Standard", new TableStyle());
         }
 
         public TransactionManager TransactionManager { get; }
@@ -494,39 +390,24 @@ namespace GrxCAD.DatabaseServices
 
         internal BlockTableRecord ModelSpaceRecord => modelSpace;
 
-        internal LayerTable Layers => layerTable;
-
-        internal TextStyleTable TextStyles => textStyleTable;
-
         public void Dispose()
         {
         }
 
         /// <summary>Gives the object its handle and id, and hands it to the innermost open transaction.</summary>
-        internal ObjectId AddObject(DBObject obj, DBObject owner)
+        internal ObjectId AddObject(DBObject obj)
         {
-            if (obj.database != null)
-            {
-                throw new Exception("eAlreadyInDb");
-            }
-            obj.Attach(this, owner, ++lastHandle);
+            obj.Attach(this, ++lastHandle);
             objects.Add(obj.handle, obj);
             TransactionManager.Top?.Track(obj);
             obj.OnAddedToDatabase();
             return obj.ObjectId;
         }
 
-        /// <summary>Takes an object back out: its holder lets go of it and it counts as erased.</summary>
-        internal void RemoveObject(DBObject obj)
-        {
-            obj.owner?.RemoveChild(obj);
-            obj.erased = true;
-        }
-
-        /// <summary>The object with the handle, or null when there is none or it is erased.</summary>
+        /// <summary>The object with the handle, or null when there is none.</summary>
         internal DBObject FindByHandle(long value)
         {
-            return objects.TryGetValue(value, out DBObject obj) && !obj.erased ? obj : null;
+            return objects.TryGetValue(value, out DBObject obj) ? obj : null;
         }
 
         internal IEnumerable<BlockTableRecord> BlockRecords => blockTable.Records.Cast<BlockTableRecord>();
@@ -543,125 +424,51 @@ namespace GrxCAD.DatabaseServices
         }
 
         /// <summary>
-        /// Copies the objects named by ids (of the ids' own database) into the database of ownerId:
-        /// block records with clones of their entities, and the layers, text styles and blocks those
-        /// entities use. Under Ignore a record of the same name already there is kept and used.
+        /// Copies the block records named by ids (of the ids' own database) into the database of
+        /// ownerId, with clones of their entities and the layers those use (their texts' style is
+        /// "Standard", which every database has). Under Ignore a block of the same name already
+        /// there is kept.
         /// </summary>
         public void WblockCloneObjects(ObjectIdCollection identifiers, ObjectId id, IdMapping mapping, DuplicateRecordCloning cloning, bool deferTranslation)
         {
-            if (identifiers == null)
-            {
-                throw new ArgumentNullException(nameof(identifiers));
-            }
-            DBObject owner = id.Open(false);
-            var cloner = new Cloner(owner.database, mapping ?? new IdMapping());
+            Database destination = id.Target.database;
             foreach (ObjectId sourceId in identifiers)
             {
-                DBObject source = sourceId.Open(false);
-                if (source is Entity entity)
-                {
-                    if (!(owner is BlockTableRecord space))
-                    {
-                        throw new Exception("eInvalidOwnerObject: entities are cloned into a block table record");
-                    }
-                    cloner.CloneEntity(entity, space);
-                }
-                else if (cloner.Map(sourceId).IsNull)
-                {
-                    throw new Exception("eNotApplicable: the stand-in clones entities, blocks, layers and text styles");
-                }
+                destination.CloneBlock((BlockTableRecord)sourceId.Target);
             }
         }
 
-        private sealed class Cloner
+        private void CloneBlock(BlockTableRecord source)
         {
-            private readonly Database destination;
-            private readonly IdMapping mapping;
-
-            internal Cloner(Database destination, IdMapping mapping)
+            if (blockTable.Has(source.Name))
             {
-                this.destination = destination;
-                this.mapping = mapping;
+                return;
             }
-
-            /// <summary>The destination id for an id an entity refers to; records are copied by name.</summary>
-            internal ObjectId Map(ObjectId sourceId)
+            var copy = new BlockTableRecord
             {
-                DBObject source = sourceId.Target;
-                if (source == null || source.database == destination)
-                {
-                    return sourceId;
-                }
-                if (mapping.Map.TryGetValue(sourceId, out ObjectId done))
-                {
-                    return done;
-                }
-                switch (source)
-                {
-                    case BlockTableRecord block:
-                        return CloneBlock(block);
-                    case LayerTableRecord layer:
-                        return CloneRecord(layer, destination.layerTable, () => new LayerTableRecord
-                        {
-                            Name = layer.Name,
-                            Color = layer.Color,
-                            LineWeight = layer.LineWeight,
-                            IsHidden = layer.IsHidden,
-                            IsOff = layer.IsOff
-                        });
-                    case TextStyleTableRecord style:
-                        return CloneRecord(style, destination.textStyleTable, () => new TextStyleTableRecord
-                        {
-                            Name = style.Name,
-                            TextSize = style.TextSize,
-                            XScale = style.XScale,
-                            Font = style.Font
-                        });
-                    default:
-                        return ObjectId.Null;
-                }
-            }
-
-            internal void CloneEntity(Entity source, BlockTableRecord target)
+                Name = source.Name,
+                Origin = source.Origin
+            };
+            blockTable.Add(copy);
+            foreach (Entity entity in source.Entities)
             {
-                var copy = (Entity)source.Clone();
-                copy.RemapIds(Map);
-                target.AppendEntity(copy);
-                mapping.Map[source.ObjectId] = copy.ObjectId;
+                var clone = (Entity)entity.Clone();
+                clone.RemapIds(MapRecord);
+                copy.AppendEntity(clone);
             }
+        }
 
-            private ObjectId CloneRecord(SymbolTableRecord source, SymbolTable table, Func<SymbolTableRecord> copy)
+        /// <summary>The record here of the name of another database's layer (copied when missing) or text style.</summary>
+        private ObjectId MapRecord(ObjectId sourceId)
+        {
+            if (sourceId.Target is TextStyleTableRecord style)
             {
-                SymbolTableRecord existing = table.Find(source.Name);
-                ObjectId result = existing != null ? existing.ObjectId : table.AddRecord(copy());
-                mapping.Map[source.ObjectId] = result;
-                return result;
+                return textStyleTable[style.Name];
             }
-
-            private ObjectId CloneBlock(BlockTableRecord source)
-            {
-                if (destination.blockTable.Find(source.Name) is BlockTableRecord existing)
-                {
-                    mapping.Map[source.ObjectId] = existing.ObjectId;
-                    return existing.ObjectId;
-                }
-                var copy = new BlockTableRecord
-                {
-                    Name = source.Name,
-                    Comments = source.Comments,
-                    Units = source.Units,
-                    Origin = source.Origin,
-                    Annotative = source.Annotative
-                };
-                ObjectId result = destination.blockTable.Add(copy);
-                // Mapped before the entities, so a reference inside the block finds it.
-                mapping.Map[source.ObjectId] = result;
-                foreach (Entity entity in source.Entities.ToList())
-                {
-                    CloneEntity(entity, copy);
-                }
-                return result;
-            }
+            var layer = (LayerTableRecord)sourceId.Target;
+            return layerTable.Has(layer.Name)
+                ? layerTable[layer.Name]
+                : layerTable.Add(new LayerTableRecord { Name = layer.Name, Color = layer.Color, LineWeight = layer.LineWeight });
         }
     }
 
@@ -681,18 +488,7 @@ namespace GrxCAD.DatabaseServices
             return Find(key) != null;
         }
 
-        public ObjectId this[string key]
-        {
-            get
-            {
-                SymbolTableRecord record = Find(key);
-                if (record == null)
-                {
-                    throw new Exception("eKeyNotFound: " + key);
-                }
-                return record.ObjectId;
-            }
-        }
+        public ObjectId this[string key] => Find(key).ObjectId;
 
         internal SymbolTableRecord Find(string name)
         {
@@ -701,28 +497,9 @@ namespace GrxCAD.DatabaseServices
 
         internal ObjectId AddRecord(SymbolTableRecord record)
         {
-            if (record == null)
-            {
-                throw new ArgumentNullException(nameof(record));
-            }
-            RequireDatabase();
-            if (string.IsNullOrEmpty(record.Name))
-            {
-                throw new Exception("eInvalidInput: a record needs a name");
-            }
-            if (Has(record.Name))
-            {
-                throw new Exception("eDuplicateRecordName: " + record.Name);
-            }
-            ObjectId id = database.AddObject(record, this);
+            ObjectId id = database.AddObject(record);
             records.Add(record);
             return id;
-        }
-
-        internal override void RemoveChild(DBObject child)
-        {
-            records.Remove(child as SymbolTableRecord);
-            base.RemoveChild(child);
         }
 
         public IEnumerator<ObjectId> GetEnumerator()
@@ -785,20 +562,13 @@ namespace GrxCAD.DatabaseServices
 
         public bool HasAttributeDefinitions => Entities.Any(e => e is AttributeDefinition);
 
-        public bool IsLayout =>
-            Name != null && (Name.StartsWith("*Model_Space", StringComparison.OrdinalIgnoreCase)
-                             || Name.StartsWith("*Paper_Space", StringComparison.OrdinalIgnoreCase));
+        public bool IsLayout => Name == ModelSpace;
 
         internal IEnumerable<Entity> Entities => entities.Where(e => !e.erased);
 
         public ObjectId AppendEntity(Entity entity)
         {
-            if (entity == null)
-            {
-                throw new ArgumentNullException(nameof(entity));
-            }
-            RequireDatabase();
-            ObjectId id = database.AddObject(entity, this);
+            ObjectId id = database.AddObject(entity);
             entities.Add(entity);
             return id;
         }
@@ -807,10 +577,6 @@ namespace GrxCAD.DatabaseServices
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
         {
             var ids = new ObjectIdCollection();
-            if (database == null)
-            {
-                return ids;
-            }
             foreach (BlockTableRecord record in database.BlockRecords)
             {
                 foreach (Entity entity in record.Entities)
@@ -824,12 +590,6 @@ namespace GrxCAD.DatabaseServices
             return ids;
         }
 
-        internal override void RemoveChild(DBObject child)
-        {
-            entities.Remove(child as Entity);
-            base.RemoveChild(child);
-        }
-
         public IEnumerator<ObjectId> GetEnumerator()
         {
             return Entities.Select(e => e.ObjectId).ToList().GetEnumerator();
@@ -838,12 +598,6 @@ namespace GrxCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator()
         {
             return GetEnumerator();
-        }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "BLOCK {0} {1} origin={2} entities={3}",
-                Handle, Name, Format.Point(Origin.X, Origin.Y), Entities.Count());
         }
     }
 
@@ -856,12 +610,6 @@ namespace GrxCAD.DatabaseServices
         public bool IsHidden { get; set; }
 
         public bool IsOff { get; set; }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "LAYER {0} {1} color={2} lineweight={3}{4}{5}",
-                Handle, Name, Color, LineWeight, IsOff ? " off" : "", IsHidden ? " hidden" : "");
-        }
     }
 
     public sealed class TextStyleTableRecord : SymbolTableRecord
@@ -871,12 +619,6 @@ namespace GrxCAD.DatabaseServices
         public double XScale { get; set; } = 1.0;
 
         public FontDescriptor Font { get; set; }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "STYLE {0} {1} font={2} size={3} xscale={4}",
-                Handle, Name, Font.TypeFace, Format.Number(TextSize), Format.Number(XScale));
-        }
     }
 
     public sealed class DBDictionary : DBObject
@@ -885,46 +627,20 @@ namespace GrxCAD.DatabaseServices
 
         public bool Contains(string entryName)
         {
-            return entries.TryGetValue(entryName, out DBObject value) && !value.erased;
+            return entries.ContainsKey(entryName);
         }
 
         public ObjectId GetAt(string entryName)
         {
-            if (!Contains(entryName))
-            {
-                throw new Exception("eKeyNotFound: " + entryName);
-            }
             return entries[entryName].ObjectId;
         }
 
-        /// <summary>Adds the object to the database under the key, replacing (erasing) an earlier entry.</summary>
+        /// <summary>Adds the object to the database under the key.</summary>
         public ObjectId SetAt(string searchKey, DBObject newValue)
         {
-            if (newValue == null)
-            {
-                throw new ArgumentNullException(nameof(newValue));
-            }
-            RequireDatabase();
-            if (entries.TryGetValue(searchKey, out DBObject old) && !ReferenceEquals(old, newValue))
-            {
-                entries.Remove(searchKey);
-                old.erased = true;
-            }
-            if (newValue.database == null)
-            {
-                database.AddObject(newValue, this);
-            }
+            database.AddObject(newValue);
             entries[searchKey] = newValue;
             return newValue.ObjectId;
-        }
-
-        internal override void RemoveChild(DBObject child)
-        {
-            foreach (string key in entries.Where(e => ReferenceEquals(e.Value, child)).Select(e => e.Key).ToList())
-            {
-                entries.Remove(key);
-            }
-            base.RemoveChild(child);
         }
     }
 
@@ -939,11 +655,6 @@ namespace GrxCAD.DatabaseServices
         public short TypeCode { get; }
 
         public object Value { get; }
-
-        public override string ToString()
-        {
-            return "(" + TypeCode.ToString(CultureInfo.InvariantCulture) + "," + Convert.ToString(Value, CultureInfo.InvariantCulture) + ")";
-        }
     }
 
     public sealed class ResultBuffer : IEnumerable<TypedValue>, IDisposable
@@ -972,22 +683,7 @@ namespace GrxCAD.DatabaseServices
 
     public sealed class Xrecord : DBObject
     {
-        private List<TypedValue> data = new List<TypedValue>();
-
-        /// <summary>A copy of the stored values, in and out.</summary>
-        public ResultBuffer Data
-        {
-            get
-            {
-                var buffer = new ResultBuffer();
-                data.ForEach(buffer.Add);
-                return buffer;
-            }
-            set
-            {
-                data = value == null ? new List<TypedValue>() : value.ToList();
-            }
-        }
+        public ResultBuffer Data { get; set; }
     }
 
     /// <summary>A field keeps its code; evaluating it is the host's (not done here).</summary>
@@ -997,7 +693,7 @@ namespace GrxCAD.DatabaseServices
 
         public Field(string code)
         {
-            this.code = code ?? "";
+            this.code = code;
         }
 
         public string GetFieldCode()
@@ -1019,23 +715,23 @@ namespace GrxCAD.DatabaseServices
         /// <summary>Adds the style to the database's table style dictionary under the name.</summary>
         public ObjectId PostTableStyleToDatabase(Database database, string styleName)
         {
-            var dictionary = (DBDictionary)database.TableStyleDictionaryId.Open(false);
+            var dictionary = (DBDictionary)database.TableStyleDictionaryId.Target;
             return dictionary.SetAt(styleName, this);
         }
     }
 
     public sealed class ObjectContextManager
     {
-        private readonly ObjectContextCollection annotationScales = new ObjectContextCollection(new ObjectContext("1:1"));
+        private readonly ObjectContextCollection annotationScales = new ObjectContextCollection(new ObjectContext());
 
         internal ObjectContextManager()
         {
         }
 
-        /// <summary>The annotation scales ("ACDB_ANNOTATIONSCALES"); null for other names.</summary>
+        /// <summary>The annotation scales ("ACDB_ANNOTATIONSCALES", the one collection asked for).</summary>
         public ObjectContextCollection GetContextCollection(string collectionName)
         {
-            return string.Equals(collectionName, "ACDB_ANNOTATIONSCALES", StringComparison.OrdinalIgnoreCase) ? annotationScales : null;
+            return annotationScales;
         }
     }
 
@@ -1051,11 +747,8 @@ namespace GrxCAD.DatabaseServices
 
     public sealed class ObjectContext
     {
-        internal ObjectContext(string name)
+        internal ObjectContext()
         {
-            Name = name;
         }
-
-        public string Name { get; }
     }
 }

@@ -5,9 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Text;
-using System.Text.RegularExpressions;
 using GrxCAD.Colors;
 using GrxCAD.Geometry;
 
@@ -17,66 +14,17 @@ namespace GrxCAD.DatabaseServices
     {
         public void ReadDwgFile(string fileName, FileShare fileSharing, bool allowCPConversion, string password)
         {
-            if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
-            {
-                throw new Exception("eFileNotFound: " + fileName);
-            }
-            byte[] bytes;
-            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, fileSharing))
-            using (var memory = new MemoryStream())
-            {
-                stream.CopyTo(memory);
-                bytes = memory.ToArray();
-            }
-            string start = Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 22));
-            if (start.StartsWith("AC10", StringComparison.Ordinal) || start.StartsWith("AutoCAD Binary DXF", StringComparison.Ordinal))
-            {
-                throw new Exception("eBadDwgHeader: " + fileName + " is not ASCII DXF, the only drawing format the stand-in host reads");
-            }
-            new DxfReader(this, fileName).Read(DxfReader.Decode(bytes));
+            new DxfReader(this).Read(File.ReadAllText(fileName));
         }
     }
 
     internal sealed class DxfReader
     {
         private readonly Database database;
-        private readonly string fileName;
 
-        internal DxfReader(Database database, string fileName)
+        internal DxfReader(Database database)
         {
             this.database = database;
-            this.fileName = fileName;
-        }
-
-        /// <summary>UTF-8 (R2007 and later); else the code page named by $DWGCODEPAGE; else Latin-1.</summary>
-        internal static string Decode(byte[] bytes)
-        {
-            if (bytes.Length >= 3 && bytes[0] == 0xEF && bytes[1] == 0xBB && bytes[2] == 0xBF)
-            {
-                return Encoding.UTF8.GetString(bytes, 3, bytes.Length - 3);
-            }
-            try
-            {
-                return new UTF8Encoding(false, true).GetString(bytes);
-            }
-            catch (DecoderFallbackException)
-            {
-            }
-            Encoding latin = Encoding.GetEncoding(28591);
-            string text = latin.GetString(bytes);
-            Match codePage = Regex.Match(text, @"\$DWGCODEPAGE\s*\r?\n\s*3\s*\r?\n\s*ANSI_(\d+)");
-            if (codePage.Success)
-            {
-                try
-                {
-                    return Encoding.GetEncoding(int.Parse(codePage.Groups[1].Value, CultureInfo.InvariantCulture)).GetString(bytes);
-                }
-                catch (Exception)
-                {
-                    // An unknown code page: Latin-1 keeps every byte.
-                }
-            }
-            return text;
         }
 
         internal void Read(string text)
@@ -84,18 +32,11 @@ namespace GrxCAD.DatabaseServices
             string section = null;
             foreach (DxfRecord record in Records(text))
             {
-                switch (record.Type)
+                if (record.Type == "SECTION")
                 {
-                    case "SECTION":
-                        section = record.Text(2);
-                        continue;
-                    case "ENDSEC":
-                        section = null;
-                        continue;
-                    case "EOF":
-                        return;
+                    section = record.Text(2);
                 }
-                if (section == "TABLES" && record.Type == "LAYER")
+                else if (section == "TABLES" && record.Type == "LAYER")
                 {
                     ReadLayer(record);
                 }
@@ -104,7 +45,7 @@ namespace GrxCAD.DatabaseServices
                     Entity entity = ReadEntity(record);
                     if (entity != null)
                     {
-                        entity.LayerId = database.GetOrCreateLayer(record.Text(8, "0")).ObjectId;
+                        entity.LayerId = database.GetOrCreateLayer(record.Text(8)).ObjectId;
                         database.ModelSpaceRecord.AppendEntity(entity);
                     }
                 }
@@ -113,21 +54,10 @@ namespace GrxCAD.DatabaseServices
 
         private void ReadLayer(DxfRecord record)
         {
-            string name = record.Text(2);
-            if (string.IsNullOrEmpty(name))
-            {
-                return;
-            }
-            LayerTableRecord layer = database.GetOrCreateLayer(name);
-            int color = record.Int(62, 7);
-            int index = Math.Abs(color);
-            layer.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)(index >= 1 && index <= 255 ? index : 7));
-            // A negative colour number marks a layer that is off.
-            layer.IsOff = color < 0;
-            if (record.Has(370))
-            {
-                layer.LineWeight = (LineWeight)record.Int(370, -3);
-            }
+            LayerTableRecord layer = database.GetOrCreateLayer(record.Text(2));
+            // A negative colour number marks a layer that is off; its size is the colour.
+            layer.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)Math.Abs(record.Int(62, 7)));
+            layer.LineWeight = (LineWeight)record.Int(370, -3);
         }
 
         private Entity ReadEntity(DxfRecord record)
@@ -150,39 +80,34 @@ namespace GrxCAD.DatabaseServices
         private static Polyline ReadPolyline(DxfRecord record)
         {
             var polyline = new Polyline();
-            double? x = null;
+            double x = 0;
             foreach (KeyValuePair<int, string> group in record.Groups)
             {
                 if (group.Key == 10)
                 {
                     x = DxfRecord.ToDouble(group.Value);
                 }
-                else if (group.Key == 20 && x.HasValue)
+                else if (group.Key == 20)
                 {
-                    polyline.AddVertexAt(polyline.NumberOfVertices, new Point2d(x.Value, DxfRecord.ToDouble(group.Value)), 0, 0, 0);
-                    x = null;
+                    polyline.AddVertexAt(polyline.NumberOfVertices, new Point2d(x, DxfRecord.ToDouble(group.Value)), 0, 0, 0);
                 }
             }
             polyline.Closed = (record.Int(70, 0) & 1) != 0;
             return polyline;
         }
 
-        private DBText ReadText(DxfRecord record)
+        /// <summary>The text's style is the database's "Standard" (the stand-in reads no STYLE table).</summary>
+        private static DBText ReadText(DxfRecord record)
         {
-            var text = new DBText
+            return new DBText
             {
                 Position = record.Point(10),
+                AlignmentPoint = record.Point(11),
                 Height = record.Double(40, 0),
-                TextString = Unescape(record.Text(1)),
+                TextString = record.Text(1),
                 Rotation = record.Double(50, 0) * Math.PI / 180.0,
-                WidthFactor = record.Double(41, 1.0),
                 Justify = Justification(record.Int(72, 0), record.Int(73, 0))
             };
-            text.AlignmentPoint = record.Has(11) ? record.Point(11) : text.Position;
-            string style = record.Text(7);
-            SymbolTableRecord styleRecord = string.IsNullOrEmpty(style) ? null : database.TextStyles.Find(style);
-            text.TextStyleId = styleRecord != null ? styleRecord.ObjectId : database.Textstyle;
-            return text;
         }
 
         /// <summary>DXF justification (72 horizontal, 73 vertical); bottom counts as baseline here.</summary>
@@ -199,28 +124,14 @@ namespace GrxCAD.DatabaseServices
             return (AttachmentPoint)(first + column);
         }
 
-        /// <summary>Turns the \U+XXXX escapes of older DXF files into characters.</summary>
-        private static string Unescape(string text)
-        {
-            return Regex.Replace(text ?? "", @"\\U\+([0-9A-Fa-f]{4})",
-                m => ((char)int.Parse(m.Groups[1].Value, NumberStyles.HexNumber, CultureInfo.InvariantCulture)).ToString());
-        }
-
-        private IEnumerable<DxfRecord> Records(string text)
+        /// <summary>The objects of the file, each up to the next group 0 (so the closing EOF is left out).</summary>
+        private static IEnumerable<DxfRecord> Records(string text)
         {
             string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             DxfRecord current = null;
             for (int i = 0; i + 1 < lines.Length; i += 2)
             {
-                string codeText = lines[i].Trim();
-                if (codeText.Length == 0 && lines.Skip(i).All(l => l.Trim().Length == 0))
-                {
-                    break;
-                }
-                if (!int.TryParse(codeText, NumberStyles.Integer, CultureInfo.InvariantCulture, out int code))
-                {
-                    throw new Exception("eBadDxfSequence: " + fileName + ", line " + (i + 1) + " is no group code");
-                }
+                int code = int.Parse(lines[i].Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
                 if (code == 0)
                 {
                     if (current != null)
@@ -231,12 +142,8 @@ namespace GrxCAD.DatabaseServices
                 }
                 else
                 {
-                    current?.Groups.Add(new KeyValuePair<int, string>(code, lines[i + 1]));
+                    current.Groups.Add(new KeyValuePair<int, string>(code, lines[i + 1]));
                 }
-            }
-            if (current != null)
-            {
-                yield return current;
             }
         }
     }
@@ -253,22 +160,16 @@ namespace GrxCAD.DatabaseServices
 
         internal List<KeyValuePair<int, string>> Groups { get; } = new List<KeyValuePair<int, string>>();
 
-        internal bool Has(int code)
-        {
-            return Groups.Any(g => g.Key == code);
-        }
-
-        internal string Text(int code, string fallback = null)
+        internal string Text(int code)
         {
             foreach (KeyValuePair<int, string> group in Groups)
             {
                 if (group.Key == code)
                 {
-                    // Text (group 1) keeps its spaces; names lose the padding some writers add.
-                    return code == 1 ? group.Value : group.Value.Trim();
+                    return group.Value;
                 }
             }
-            return fallback;
+            return null;
         }
 
         internal double Double(int code, double fallback)
@@ -290,11 +191,7 @@ namespace GrxCAD.DatabaseServices
 
         internal static double ToDouble(string value)
         {
-            if (!double.TryParse(value.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out double result))
-            {
-                throw new Exception("eBadDxfSequence: \"" + value.Trim() + "\" is no number");
-            }
-            return result;
+            return double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
     }
 }

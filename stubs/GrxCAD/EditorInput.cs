@@ -2,9 +2,7 @@
 // makes: the command line is standard output, and each prompt reads one line through
 // Application.ReadLine (an entity handle, a string, or a point "x,y").
 using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using GrxCAD.ApplicationServices;
 using GrxCAD.DatabaseServices;
 using GrxCAD.Geometry;
@@ -13,10 +11,8 @@ namespace GrxCAD.EditorInput
 {
     public enum PromptStatus
     {
-        Keyword = -5005,
         Cancel = -5002,
         Error = -5001,
-        None = 5000,
         OK = 5100
     }
 
@@ -30,9 +26,7 @@ namespace GrxCAD.EditorInput
     [Flags]
     public enum UserInputControls
     {
-        NullResponseAccepted = 2,
-        NoZeroResponseAccepted = 32,
-        Accept3dCoordinates = 128
+        NoZeroResponseAccepted = 32
     }
 
     public sealed class Editor
@@ -46,55 +40,34 @@ namespace GrxCAD.EditorInput
 
         public Matrix3d CurrentUserCoordinateSystem => Matrix3d.Identity;
 
-        /// <summary>Writes to standard output; the message is a format string only when parameters are given.</summary>
+        /// <summary>Writes the message to standard output.</summary>
         public void WriteMessage(string message, params object[] parameter)
         {
-            string text = parameter != null && parameter.Length > 0 ? string.Format(message, parameter) : message;
-            Console.Write(text);
-            Console.Out.Flush();
+            Console.Write(message);
         }
 
         /// <summary>Reads an entity handle (hex); an empty line or the end of input cancels.</summary>
         public PromptEntityResult GetEntity(PromptEntityOptions options)
         {
             string line = Ask(options.Message);
-            if (line == null)
+            if (string.IsNullOrWhiteSpace(line))
             {
                 return new PromptEntityResult(PromptStatus.Cancel, ObjectId.Null);
             }
-            line = line.Trim();
-            if (line.Length == 0)
-            {
-                return new PromptEntityResult(options.AllowNone ? PromptStatus.None : PromptStatus.Cancel, ObjectId.Null);
-            }
-            Entity entity = null;
-            if (long.TryParse(line, NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out long handle))
-            {
-                entity = document.Database.FindByHandle(handle) as Entity;
-            }
-            // Only what lies in model or paper space can be picked.
-            if (entity == null || !(entity.owner is BlockTableRecord space) || !space.IsLayout)
+            long.TryParse(line.Trim(), NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out long handle);
+            var entity = document.Database.FindByHandle(handle) as Entity;
+            if (entity == null)
             {
                 WriteMessage("\n*Invalid selection*: no entity with handle " + line + "\n");
-                return new PromptEntityResult(PromptStatus.Error, ObjectId.Null);
-            }
-            if (!options.Allows(entity.GetType()))
-            {
-                WriteMessage(options.RejectMessage ?? "\n*Invalid selection*\n");
                 return new PromptEntityResult(PromptStatus.Error, ObjectId.Null);
             }
             return new PromptEntityResult(PromptStatus.OK, entity.ObjectId);
         }
 
-        /// <summary>Reads a line; an empty one gives the default (when one is used), the end of input cancels.</summary>
+        /// <summary>Reads a line; an empty one gives the default, the end of input cancels.</summary>
         public PromptResult GetString(PromptStringOptions options)
         {
-            string message = options.Message ?? "";
-            if (options.UseDefaultValue)
-            {
-                message += " <" + options.DefaultValue + ">";
-            }
-            string line = Ask(message);
+            string line = Ask(options.Message + " <" + options.DefaultValue + ">");
             if (line == null)
             {
                 return new PromptResult(PromptStatus.Cancel, null);
@@ -107,7 +80,7 @@ namespace GrxCAD.EditorInput
             }
             if (line.Length == 0)
             {
-                line = options.UseDefaultValue ? options.DefaultValue ?? "" : "";
+                line = options.DefaultValue;
             }
             return new PromptResult(PromptStatus.OK, line);
         }
@@ -119,26 +92,18 @@ namespace GrxCAD.EditorInput
         public PromptResult Drag(Jig jig)
         {
             var prompts = new JigPrompts(this);
-            SamplerStatus sampled = jig.InvokeSampler(prompts);
-            PromptStatus acquired = prompts.LastStatus ?? PromptStatus.OK;
-            if (sampled == SamplerStatus.Cancel)
+            jig.InvokeSampler(prompts);
+            if (prompts.LastStatus != PromptStatus.OK)
             {
-                return new PromptResult(acquired == PromptStatus.OK ? PromptStatus.Cancel : acquired, null);
+                return new PromptResult(prompts.LastStatus, null);
             }
-            if (acquired != PromptStatus.OK)
-            {
-                return new PromptResult(acquired, null);
-            }
-            if (jig is EntityJig entityJig)
-            {
-                entityJig.InvokeUpdate();
-            }
+            ((EntityJig)jig).InvokeUpdate();
             return new PromptResult(PromptStatus.OK, null);
         }
 
         internal string Ask(string message)
         {
-            WriteMessage(message ?? "");
+            WriteMessage(message);
             return Application.ReadLine();
         }
     }
@@ -155,31 +120,11 @@ namespace GrxCAD.EditorInput
 
     public sealed class PromptEntityOptions : PromptOptions
     {
-        private readonly List<KeyValuePair<Type, bool>> allowed = new List<KeyValuePair<Type, bool>>();
-
         public PromptEntityOptions(string message) : base(message)
         {
         }
 
         public bool AllowNone { get; set; }
-
-        internal string RejectMessage { get; private set; }
-
-        public void SetRejectMessage(string message)
-        {
-            RejectMessage = message;
-        }
-
-        /// <summary>Limits the selection to the type (exactly, or also its subclasses).</summary>
-        public void AddAllowedClass(Type type, bool exactMatch)
-        {
-            allowed.Add(new KeyValuePair<Type, bool>(type, exactMatch));
-        }
-
-        internal bool Allows(Type type)
-        {
-            return allowed.Count == 0 || allowed.Any(a => a.Value ? a.Key == type : a.Key.IsAssignableFrom(type));
-        }
     }
 
     public sealed class PromptStringOptions : PromptOptions
@@ -217,11 +162,6 @@ namespace GrxCAD.EditorInput
         public PromptStatus Status { get; }
 
         public string StringResult { get; }
-
-        public override string ToString()
-        {
-            return "(" + Status + "," + StringResult + ")";
-        }
     }
 
     public sealed class PromptEntityResult : PromptResult
@@ -254,7 +194,7 @@ namespace GrxCAD.EditorInput
             this.editor = editor;
         }
 
-        internal PromptStatus? LastStatus { get; private set; }
+        internal PromptStatus LastStatus { get; private set; }
 
         /// <summary>Reads "x,y" or "x,y,z" (invariant culture); an empty line or the end of input cancels.</summary>
         public PromptPointResult AcquirePoint(JigPromptPointOptions options)
@@ -267,15 +207,9 @@ namespace GrxCAD.EditorInput
         private PromptPointResult Acquire(JigPromptPointOptions options)
         {
             string line = editor.Ask(options.Message);
-            if (line == null)
+            if (string.IsNullOrWhiteSpace(line))
             {
                 return new PromptPointResult(PromptStatus.Cancel, Point3d.Origin);
-            }
-            line = line.Trim();
-            if (line.Length == 0)
-            {
-                bool nullAccepted = (options.UserInputControls & UserInputControls.NullResponseAccepted) != 0;
-                return new PromptPointResult(nullAccepted ? PromptStatus.None : PromptStatus.Cancel, Point3d.Origin);
             }
             string[] parts = line.Split(',');
             var values = new double[3];

@@ -43,11 +43,11 @@ namespace GrxCAD.DatabaseServices
         public ObjectId LayerId { get; set; }
 
         /// <summary>The name of the entity's layer.</summary>
-        public string Layer => LayerId.Target is LayerTableRecord layer ? layer.Name : "";
+        public string Layer => ((LayerTableRecord)LayerId.Target).Name;
 
         public bool Visible { get; set; } = true;
 
-        /// <summary>The bounding box of the entity's points (texts: an estimate of their box).</summary>
+        /// <summary>The bounding box of the entity's points (lines and polylines; other entities have none here).</summary>
         public Extents3d GeometricExtents
         {
             get
@@ -57,21 +57,14 @@ namespace GrxCAD.DatabaseServices
                 {
                     extents = extents.HasValue ? extents.Value.Add(point) : new Extents3d(point, point);
                 }
-                if (!extents.HasValue)
-                {
-                    throw new Exception("eInvalidExtents");
-                }
                 return extents.Value;
             }
         }
 
-        /// <summary>A copy that is in no database.</summary>
+        /// <summary>A copy for a database to take: memberwise, as no caller changes what a clone shares (vertices).</summary>
         public object Clone()
         {
-            var copy = (Entity)MemberwiseClone();
-            copy.Detach();
-            copy.OnCloned();
-            return copy;
+            return MemberwiseClone();
         }
 
         /// <summary>The database's current layer, and for texts its current style ("Standard").</summary>
@@ -81,21 +74,12 @@ namespace GrxCAD.DatabaseServices
             SetStyleDefault(database);
         }
 
-        public void TransformBy(Matrix3d transform)
+        internal virtual IEnumerable<Point3d> ExtentPoints()
         {
-            Transform(transform);
+            return Enumerable.Empty<Point3d>();
         }
-
-        internal abstract IEnumerable<Point3d> ExtentPoints();
-
-        internal abstract void Transform(Matrix3d m);
 
         internal virtual void SetStyleDefault(Database database)
-        {
-        }
-
-        /// <summary>Lets a clone make its own copies of the parts it holds.</summary>
-        internal virtual void OnCloned()
         {
         }
 
@@ -116,7 +100,7 @@ namespace GrxCAD.DatabaseServices
         /// <summary>"TYPE handle layer=name" followed by the entity's values.</summary>
         internal string Describe(string values)
         {
-            return GetType().Name.ToUpperInvariant() + " " + Handle + " layer=" + Layer + (values.Length > 0 ? " " + values : "");
+            return GetType().Name.ToUpperInvariant() + " " + Handle + " layer=" + Layer + " " + values;
         }
 
         internal static string Xy(Point3d p)
@@ -131,48 +115,11 @@ namespace GrxCAD.DatabaseServices
 
         internal static string StyleName(ObjectId styleId)
         {
-            return styleId.Target is TextStyleTableRecord style ? style.Name : "";
-        }
-
-        /// <summary>Corners of an estimated text box: 0.6 height per character, times the width factor.</summary>
-        internal static IEnumerable<Point3d> TextBox(Point3d anchor, AttachmentPoint attachment, string text, double height, double widthFactor, double rotation)
-        {
-            double width = (text ?? "").Length * height * 0.6 * (widthFactor == 0 ? 1 : widthFactor);
-            int column = ((int)attachment - 1) % 3;
-            double left = column == 0 ? 0 : column == 1 ? -width / 2 : -width;
-            double bottom;
-            switch (attachment)
-            {
-                case AttachmentPoint.TopLeft:
-                case AttachmentPoint.TopCenter:
-                case AttachmentPoint.TopRight:
-                    bottom = -height;
-                    break;
-                case AttachmentPoint.MiddleLeft:
-                case AttachmentPoint.MiddleCenter:
-                case AttachmentPoint.MiddleRight:
-                    bottom = -height / 2;
-                    break;
-                default:
-                    bottom = 0;
-                    break;
-            }
-            Matrix3d place = Matrix3d.Displacement(anchor.GetAsVector()) * Matrix3d.Rotation(rotation, new Vector3d(0, 0, 1), Point3d.Origin);
-            yield return new Point3d(left, bottom, 0).TransformBy(place);
-            yield return new Point3d(left + width, bottom, 0).TransformBy(place);
-            yield return new Point3d(left + width, bottom + height, 0).TransformBy(place);
-            yield return new Point3d(left, bottom + height, 0).TransformBy(place);
+            return ((TextStyleTableRecord)styleId.Target).Name;
         }
     }
 
-    public abstract class Curve : Entity
-    {
-        internal Curve()
-        {
-        }
-    }
-
-    public sealed class Line : Curve
+    public sealed class Line : Entity
     {
         public Line()
         {
@@ -193,12 +140,6 @@ namespace GrxCAD.DatabaseServices
             return new[] { StartPoint, EndPoint };
         }
 
-        internal override void Transform(Matrix3d m)
-        {
-            StartPoint = StartPoint.TransformBy(m);
-            EndPoint = EndPoint.TransformBy(m);
-        }
-
         public override string ToString()
         {
             return Describe("from " + Xy(StartPoint) + " to " + Xy(EndPoint));
@@ -206,7 +147,7 @@ namespace GrxCAD.DatabaseServices
     }
 
     /// <summary>A lightweight polyline of straight segments (bulges are kept but not drawn as arcs).</summary>
-    public sealed class Polyline : Curve
+    public sealed class Polyline : Entity
     {
         private List<Point2d> vertices;
 
@@ -217,7 +158,7 @@ namespace GrxCAD.DatabaseServices
 
         public Polyline(int vertices)
         {
-            this.vertices = new List<Point2d>(Math.Max(0, vertices));
+            this.vertices = new List<Point2d>(vertices);
         }
 
         public bool Closed { get; set; }
@@ -241,35 +182,17 @@ namespace GrxCAD.DatabaseServices
 
         public void AddVertexAt(int index, Point2d pt, double bulge, double startWidth, double endWidth)
         {
-            if (index < 0 || index > vertices.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(index));
-            }
             vertices.Insert(index, pt);
         }
 
         public Point2d GetPoint2dAt(int value)
         {
-            if (value < 0 || value >= vertices.Count)
-            {
-                throw new ArgumentOutOfRangeException(nameof(value));
-            }
             return vertices[value];
         }
 
         internal override IEnumerable<Point3d> ExtentPoints()
         {
             return vertices.Select(v => new Point3d(v.X, v.Y, 0));
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            vertices = vertices.Select(v => new Point3d(v.X, v.Y, 0).TransformBy(m)).Select(p => new Point2d(p.X, p.Y)).ToList();
-        }
-
-        internal override void OnCloned()
-        {
-            vertices = new List<Point2d>(vertices);
         }
 
         public override string ToString()
@@ -280,7 +203,7 @@ namespace GrxCAD.DatabaseServices
         }
     }
 
-    public sealed class Circle : Curve
+    public sealed class Circle : Entity
     {
         public Circle()
         {
@@ -298,18 +221,6 @@ namespace GrxCAD.DatabaseServices
         public double Radius { get; set; }
 
         public Vector3d Normal { get; set; } = new Vector3d(0, 0, 1);
-
-        internal override IEnumerable<Point3d> ExtentPoints()
-        {
-            yield return new Point3d(Center.X - Radius, Center.Y - Radius, Center.Z);
-            yield return new Point3d(Center.X + Radius, Center.Y + Radius, Center.Z);
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            Center = Center.TransformBy(m);
-            Radius *= m.ScaleFactor;
-        }
 
         public override string ToString()
         {
@@ -349,19 +260,6 @@ namespace GrxCAD.DatabaseServices
 
         /// <summary>The point that places the text: Position for base-left, else AlignmentPoint.</summary>
         internal Point3d Anchor => IsDefaultAlignment ? Position : AlignmentPoint;
-
-        internal override IEnumerable<Point3d> ExtentPoints()
-        {
-            return TextBox(Anchor, Justify, TextString, Height, WidthFactor, Rotation);
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            Position = Position.TransformBy(m);
-            AlignmentPoint = AlignmentPoint.TransformBy(m);
-            Rotation += m.RotationAngle;
-            Height *= m.ScaleFactorY;
-        }
 
         internal override void SetStyleDefault(Database database)
         {
@@ -425,7 +323,7 @@ namespace GrxCAD.DatabaseServices
 
         public bool Invisible { get; set; }
 
-        public bool HasFields => attachedField != null && !attachedField.erased;
+        public bool HasFields => attachedField != null;
 
         /// <summary>Takes tag, text, height, width, style, layer and visibility from the definition and places it by the block's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attributeDefinition, Matrix3d blockTransform)
@@ -445,56 +343,28 @@ namespace GrxCAD.DatabaseServices
             AlignmentPoint = d.AlignmentPoint.TransformBy(blockTransform);
         }
 
-        /// <summary>Keeps the field (in the database once the attribute is), replacing an earlier one.</summary>
+        /// <summary>Keeps the field (in the database once the attribute is).</summary>
         public void SetField(Field field)
         {
-            if (field == null)
-            {
-                throw new ArgumentNullException(nameof(field));
-            }
-            if (attachedField != null && !ReferenceEquals(attachedField, field))
-            {
-                Field old = attachedField;
-                attachedField = null;
-                if (old.database != null)
-                {
-                    old.database.RemoveObject(old);
-                }
-            }
             attachedField = field;
-            if (database != null && field.database == null)
+            if (database != null)
             {
-                database.AddObject(field, this);
+                database.AddObject(field);
             }
         }
 
-        /// <summary>The id of the attribute's field; Null when it has none.</summary>
         public ObjectId GetField()
         {
-            return HasFields ? attachedField.ObjectId : ObjectId.Null;
+            return attachedField.ObjectId;
         }
 
         internal override void OnAddedToDatabase()
         {
             base.OnAddedToDatabase();
-            if (attachedField != null && attachedField.database == null)
+            if (attachedField != null)
             {
-                database.AddObject(attachedField, this);
+                database.AddObject(attachedField);
             }
-        }
-
-        internal override void OnCloned()
-        {
-            attachedField = attachedField == null ? null : new Field(attachedField.GetFieldCode());
-        }
-
-        internal override void RemoveChild(DBObject child)
-        {
-            if (ReferenceEquals(attachedField, child))
-            {
-                attachedField = null;
-            }
-            base.RemoveChild(child);
         }
 
         public override string ToString()
@@ -516,37 +386,6 @@ namespace GrxCAD.DatabaseServices
 
         public double TextHeight { get; set; }
 
-        internal override IEnumerable<Point3d> ExtentPoints()
-        {
-            return TextBox(Location, Attachment, Contents, TextHeight, 1.0, 0);
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            Location = Location.TransformBy(m);
-            TextHeight *= m.ScaleFactorY;
-        }
-
-        internal override void SetStyleDefault(Database database)
-        {
-            TextStyleId = database.Textstyle;
-        }
-
-        internal override void OnAddedToDatabase()
-        {
-            base.OnAddedToDatabase();
-            if (TextStyleId.IsNull)
-            {
-                TextStyleId = database.Textstyle;
-            }
-        }
-
-        internal override void RemapIds(Func<ObjectId, ObjectId> map)
-        {
-            base.RemapIds(map);
-            TextStyleId = map(TextStyleId);
-        }
-
         public override string ToString()
         {
             return Describe("text=\"" + Contents + "\" at " + Xy(Location) + " height=" + Format.Number(TextHeight)
@@ -565,28 +404,18 @@ namespace GrxCAD.DatabaseServices
             this.owner = owner;
         }
 
-        internal IEnumerable<AttributeReference> Live => Items.Where(a => !a.erased);
+        public int Count => Items.Count;
 
-        public int Count => Live.Count(a => a.database != null);
-
-        /// <summary>Adds the attribute to the reference (and to its database once the reference is there).</summary>
+        /// <summary>Adds the attribute to the reference and to its database.</summary>
         public ObjectId AppendAttribute(AttributeReference attribute)
         {
-            if (attribute == null)
-            {
-                throw new ArgumentNullException(nameof(attribute));
-            }
             Items.Add(attribute);
-            if (owner.database != null)
-            {
-                owner.database.AddObject(attribute, owner);
-            }
-            return attribute.ObjectId;
+            return owner.database.AddObject(attribute);
         }
 
         public IEnumerator<ObjectId> GetEnumerator()
         {
-            return Live.Where(a => a.database != null).Select(a => a.ObjectId).ToList().GetEnumerator();
+            return Items.Select(a => a.ObjectId).ToList().GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()
@@ -615,7 +444,7 @@ namespace GrxCAD.DatabaseServices
 
         public ObjectId BlockTableRecord { get; set; }
 
-        public string Name => BlockTableRecord.Target is BlockTableRecord record ? record.Name : "";
+        public string Name => ((BlockTableRecord)BlockTableRecord.Target).Name;
 
         /// <summary>Insertion units to drawing units: the stand-in's blocks carry no units.</summary>
         public double UnitFactor => 1.0;
@@ -627,7 +456,7 @@ namespace GrxCAD.DatabaseServices
         {
             get
             {
-                Point3d origin = BlockTableRecord.Target is BlockTableRecord record ? record.Origin : Point3d.Origin;
+                Point3d origin = ((BlockTableRecord)BlockTableRecord.Target).Origin;
                 return Matrix3d.Displacement(Position.GetAsVector())
                        * Matrix3d.Rotation(Rotation, new Vector3d(0, 0, 1), Point3d.Origin)
                        * Matrix3d.Scaling(ScaleFactors)
@@ -635,72 +464,12 @@ namespace GrxCAD.DatabaseServices
             }
         }
 
-        internal override IEnumerable<Point3d> ExtentPoints()
+        /// <summary>Moves, turns and scales the reference (the plug-in does so before it has attributes).</summary>
+        public void TransformBy(Matrix3d transform)
         {
-            var points = new List<Point3d>();
-            if (BlockTableRecord.Target is BlockTableRecord record)
-            {
-                Matrix3d transform = BlockTransform;
-                foreach (Entity entity in record.Entities.Where(e => !(e is AttributeDefinition)))
-                {
-                    if (entity is BlockReference nested && ReferenceEquals(nested.BlockTableRecord.Target, record))
-                    {
-                        continue;
-                    }
-                    points.AddRange(entity.ExtentPoints().Select(p => p.TransformBy(transform)));
-                }
-            }
-            foreach (AttributeReference attribute in attributes.Live)
-            {
-                points.AddRange(attribute.ExtentPoints());
-            }
-            return points;
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            Position = Position.TransformBy(m);
-            Rotation += m.RotationAngle;
-            ScaleFactors = new Scale3d(ScaleFactors.X * m.ScaleFactor, ScaleFactors.Y * m.ScaleFactorY, ScaleFactors.Z * m.ScaleFactorZ);
-            foreach (AttributeReference attribute in attributes.Live)
-            {
-                attribute.Transform(m);
-            }
-        }
-
-        internal override void OnAddedToDatabase()
-        {
-            base.OnAddedToDatabase();
-            foreach (AttributeReference attribute in attributes.Live.Where(a => a.database == null).ToList())
-            {
-                database.AddObject(attribute, this);
-            }
-        }
-
-        internal override void OnCloned()
-        {
-            var copy = new AttributeCollection(this);
-            foreach (AttributeReference attribute in attributes.Live)
-            {
-                copy.Items.Add((AttributeReference)attribute.Clone());
-            }
-            attributes = copy;
-        }
-
-        internal override void RemapIds(Func<ObjectId, ObjectId> map)
-        {
-            base.RemapIds(map);
-            BlockTableRecord = map(BlockTableRecord);
-            foreach (AttributeReference attribute in attributes.Live)
-            {
-                attribute.RemapIds(map);
-            }
-        }
-
-        internal override void RemoveChild(DBObject child)
-        {
-            attributes.Items.Remove(child as AttributeReference);
-            base.RemoveChild(child);
+            Position = Position.TransformBy(transform);
+            Rotation += transform.RotationAngle;
+            ScaleFactors = new Scale3d(ScaleFactors.X * transform.ScaleFactor, ScaleFactors.Y * transform.ScaleFactorY, ScaleFactors.Z * transform.ScaleFactorZ);
         }
 
         public override string ToString()
@@ -713,10 +482,10 @@ namespace GrxCAD.DatabaseServices
         }
     }
 
-    /// <summary>A hatch keeps its pattern and the outline of each loop (taken when the loop is appended).</summary>
+    /// <summary>A hatch keeps its pattern and counts its loops.</summary>
     public sealed class Hatch : Entity
     {
-        private List<List<Point3d>> loops = new List<List<Point3d>>();
+        private int loops;
 
         public Vector3d Normal { get; set; } = new Vector3d(0, 0, 1);
 
@@ -735,8 +504,7 @@ namespace GrxCAD.DatabaseServices
         public void SetHatchPattern(HatchPatternType patternType, string patternName)
         {
             string path = Convert.ToString(Application.GetSystemVariable("ROAMABLEROOTPREFIX")) + "\\Support\\" + patternName + ".pat";
-            bool found = File.Exists(path) || (Path.DirectorySeparatorChar != '\\' && File.Exists(path.Replace('\\', '/')));
-            if (string.IsNullOrEmpty(patternName) || !found)
+            if (!File.Exists(path))
             {
                 throw new Exception("eInvalidInput: hatch pattern file not found: " + path);
             }
@@ -745,15 +513,7 @@ namespace GrxCAD.DatabaseServices
 
         public void AppendLoop(HatchLoopTypes loopType, ObjectIdCollection dbObjectIds)
         {
-            var outline = new List<Point3d>();
-            foreach (ObjectId id in dbObjectIds)
-            {
-                if (id.Open(false) is Entity boundary)
-                {
-                    outline.AddRange(boundary.ExtentPoints());
-                }
-            }
-            loops.Add(outline);
+            loops++;
         }
 
         /// <summary>The host computes the pattern lines here; the stand-in draws nothing.</summary>
@@ -761,25 +521,9 @@ namespace GrxCAD.DatabaseServices
         {
         }
 
-        internal override IEnumerable<Point3d> ExtentPoints()
-        {
-            return loops.SelectMany(l => l);
-        }
-
-        internal override void Transform(Matrix3d m)
-        {
-            loops = loops.Select(l => l.Select(p => p.TransformBy(m)).ToList()).ToList();
-            PatternScale *= m.ScaleFactor;
-        }
-
-        internal override void OnCloned()
-        {
-            loops = loops.Select(l => new List<Point3d>(l)).ToList();
-        }
-
         public override string ToString()
         {
-            return Describe("pattern=" + PatternName + " scale=" + Format.Number(PatternScale) + " loops=" + loops.Count
+            return Describe("pattern=" + PatternName + " scale=" + Format.Number(PatternScale) + " loops=" + loops
                             + (Associative ? " associative" : ""));
         }
     }

@@ -34,7 +34,6 @@ namespace GcadVbaLib
 
         internal void Add(MenuGroupImpl group)
         {
-            groups.RemoveAll(g => string.Equals(g.Name, group.Name, StringComparison.OrdinalIgnoreCase));
             groups.Add(group);
         }
 

@@ -14,11 +14,6 @@ namespace GrxCAD.Geometry
 
         public double X { get; }
         public double Y { get; }
-
-        public override string ToString()
-        {
-            return Format.Point(X, Y);
-        }
     }
 
     public struct Vector3d
@@ -35,11 +30,6 @@ namespace GrxCAD.Geometry
         public double Z { get; }
 
         internal double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-
-        public override string ToString()
-        {
-            return Format.Point(X, Y, Z);
-        }
     }
 
     public struct Point3d
@@ -94,11 +84,6 @@ namespace GrxCAD.Geometry
         {
             return Math.Round(X, 6).GetHashCode() ^ (Math.Round(Y, 6).GetHashCode() * 31) ^ (Math.Round(Z, 6).GetHashCode() * 17);
         }
-
-        public override string ToString()
-        {
-            return Format.Point(X, Y, Z);
-        }
     }
 
     public struct Scale3d
@@ -117,34 +102,22 @@ namespace GrxCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-
-        public override string ToString()
-        {
-            return Format.Point(X, Y, Z);
-        }
     }
 
+    /// <summary>Keeps the lower corner, the one the plug-in reads.</summary>
     public struct Extents3d
     {
         public Extents3d(Point3d min, Point3d max)
         {
             MinPoint = min;
-            MaxPoint = max;
         }
 
         public Point3d MinPoint { get; }
-        public Point3d MaxPoint { get; }
 
         internal Extents3d Add(Point3d p)
         {
             return new Extents3d(
-                new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z)),
-                new Point3d(Math.Max(MaxPoint.X, p.X), Math.Max(MaxPoint.Y, p.Y), Math.Max(MaxPoint.Z, p.Z)));
-        }
-
-        public override string ToString()
-        {
-            return "(" + MinPoint + "," + MaxPoint + ")";
+                new Point3d(Math.Min(MinPoint.X, p.X), Math.Min(MinPoint.Y, p.Y), Math.Min(MinPoint.Z, p.Z)), p);
         }
     }
 
@@ -177,10 +150,6 @@ namespace GrxCAD.Geometry
         public static Matrix3d Rotation(double angle, Vector3d axis, Point3d center)
         {
             double len = axis.Length;
-            if (len == 0)
-            {
-                throw new ArgumentException("Zero-length rotation axis.", nameof(axis));
-            }
             double x = axis.X / len, y = axis.Y / len, z = axis.Z / len;
             double c = Math.Cos(angle), s = Math.Sin(angle), k = 1 - c;
             var r = new Matrix3d(
@@ -188,11 +157,6 @@ namespace GrxCAD.Geometry
                 y * x * k + z * s, c + y * y * k, y * z * k - x * s, 0,
                 z * x * k - y * s, z * y * k + x * s, c + z * z * k, 0);
             return AboutPoint(r, center);
-        }
-
-        public static Matrix3d Scaling(double scaleAll, Point3d center)
-        {
-            return AboutPoint(Scaling(new Scale3d(scaleAll)), center);
         }
 
         internal static Matrix3d Scaling(Scale3d scale)
@@ -229,10 +193,6 @@ namespace GrxCAD.Geometry
             double c01 = a12 * a20 - a10 * a22;
             double c02 = a10 * a21 - a11 * a20;
             double det = a00 * c00 + a01 * c01 + a02 * c02;
-            if (Math.Abs(det) < 1e-300)
-            {
-                throw new InvalidOperationException("The matrix cannot be inverted.");
-            }
             double d = 1.0 / det;
             double i00 = c00 * d, i01 = (a02 * a21 - a01 * a22) * d, i02 = (a01 * a12 - a02 * a11) * d;
             double i10 = c01 * d, i11 = (a00 * a22 - a02 * a20) * d, i12 = (a02 * a10 - a00 * a12) * d;
@@ -251,14 +211,6 @@ namespace GrxCAD.Geometry
                 a20 * p.X + a21 * p.Y + a22 * p.Z + t2);
         }
 
-        internal Vector3d Apply(Vector3d v)
-        {
-            return new Vector3d(
-                a00 * v.X + a01 * v.Y + a02 * v.Z,
-                a10 * v.X + a11 * v.Y + a12 * v.Z,
-                a20 * v.X + a21 * v.Y + a22 * v.Z);
-        }
-
         /// <summary>Angle in the XY plane that the transform turns the X axis by.</summary>
         internal double RotationAngle => Math.Atan2(a10, a00);
 
@@ -270,13 +222,6 @@ namespace GrxCAD.Geometry
 
         /// <summary>Length the transform gives the Z axis.</summary>
         internal double ScaleFactorZ => Math.Sqrt(a02 * a02 + a12 * a12 + a22 * a22);
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture,
-                "(({0},{1},{2},{3}),({4},{5},{6},{7}),({8},{9},{10},{11}),(0,0,0,1))",
-                a00, a01, a02, t0, a10, a11, a12, t1, a20, a21, a22, t2);
-        }
     }
 
     /// <summary>Number formatting shared by the stand-in's ToString methods.</summary>

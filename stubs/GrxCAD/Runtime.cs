@@ -14,9 +14,6 @@ namespace GrxCAD.Runtime
     public enum CommandFlags
     {
         Modal = 0,
-        Transparent = 1,
-        UsePickSet = 2,
-        Redraw = 4,
         Session = 0x200000
     }
 
@@ -27,10 +24,8 @@ namespace GrxCAD.Runtime
         public CommandMethodAttribute(string globalName, CommandFlags flags)
         {
             GlobalName = globalName;
-            Flags = flags;
         }
 
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 }
