@@ -18,18 +18,12 @@ namespace CefSharp
 
     public interface IWebBrowser
     {
-        string Address { get; }
-        void Load(string url);
     }
 
     public class DownloadItem
     {
-        public string Url { get; set; }
         public string SuggestedFileName { get; set; }
         public string FullPath { get; set; }
-        public long TotalBytes { get; set; }
-        public long ReceivedBytes { get; set; }
-        public bool IsInProgress { get; set; }
         public bool IsComplete { get; set; }
     }
 
@@ -41,8 +35,6 @@ namespace CefSharp
 
     public interface IDownloadItemCallback : IDisposable
     {
-        bool IsDisposed { get; }
-        void Cancel();
     }
 
     public interface IDownloadHandler
@@ -53,34 +45,22 @@ namespace CefSharp
 
     public class LoadingStateChangedEventArgs : EventArgs
     {
-        public LoadingStateChangedEventArgs(IBrowser browser, bool canGoBack, bool canGoForward, bool isLoading)
+        public LoadingStateChangedEventArgs(bool isLoading)
         {
-            Browser = browser;
-            CanGoBack = canGoBack;
-            CanGoForward = canGoForward;
             IsLoading = isLoading;
         }
 
-        public IBrowser Browser { get; }
-        public bool CanGoBack { get; }
-        public bool CanGoForward { get; }
         public bool IsLoading { get; }
     }
 
     internal class DownloadCallback : IBeforeDownloadCallback, IDownloadItemCallback
     {
         public string Path { get; private set; }
-        public bool IsCancelled { get; private set; }
         public bool IsDisposed { get; private set; }
 
         public void Continue(string downloadPath, bool showDialog)
         {
             Path = downloadPath;
-        }
-
-        public void Cancel()
-        {
-            IsCancelled = true;
         }
 
         public void Dispose()
@@ -114,7 +94,7 @@ namespace CefSharp.WinForms
         public void Load(string url)
         {
             Address = url;
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(null, false, false, true));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(true));
             new Thread(() => Fetch(url)) { IsBackground = true }.Start();
         }
 
@@ -139,7 +119,7 @@ namespace CefSharp.WinForms
                     response.GetResponseStream().CopyTo(body);
                     if ((response.ContentType ?? string.Empty).StartsWith("text/html"))
                     {
-                        ShowLinks(response.ResponseUri, response.CharacterSet, body.ToArray());
+                        ShowLinks(response.ResponseUri, body.ToArray());
                     }
                     else
                     {
@@ -151,10 +131,10 @@ namespace CefSharp.WinForms
             {
                 ShowText(ex.Message);
             }
-            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(null, false, false, false));
+            LoadingStateChanged?.Invoke(this, new LoadingStateChangedEventArgs(false));
         }
 
-        private void ShowLinks(Uri pageUri, string charset, byte[] page)
+        private void ShowLinks(Uri pageUri, byte[] page)
         {
             string html = System.Text.Encoding.UTF8.GetString(page);
             var found = Regex.Matches(html, "<a\\s[^>]*href=\"([^\"]*)\"[^>]*>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline)
@@ -194,9 +174,7 @@ namespace CefSharp.WinForms
             Match name = Regex.Match(disposition, "filename=\"?([^\";]+)");
             var item = new DownloadItem()
             {
-                Url = response.ResponseUri.AbsoluteUri,
-                SuggestedFileName = name.Success ? name.Groups[1].Value : Uri.UnescapeDataString(response.ResponseUri.Segments.Last()),
-                TotalBytes = data.Length
+                SuggestedFileName = name.Success ? name.Groups[1].Value : Uri.UnescapeDataString(response.ResponseUri.Segments.Last())
             };
             var callback = new DownloadCallback();
             DownloadHandler.OnBeforeDownload(this, null, item, callback);
@@ -204,11 +182,8 @@ namespace CefSharp.WinForms
             {
                 return;
             }
-            item.IsInProgress = true;
             File.WriteAllBytes(callback.Path, data);
-            item.IsInProgress = false;
             item.IsComplete = true;
-            item.ReceivedBytes = data.Length;
             item.FullPath = callback.Path;
             DownloadHandler.OnDownloadUpdated(this, null, item, callback);
         }

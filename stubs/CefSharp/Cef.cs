@@ -8,10 +8,6 @@ namespace CefSharp
     public enum LogSeverity
     {
         Default = 0,
-        Verbose = 1,
-        Info = 2,
-        Warning = 3,
-        Error = 4,
         Disable = 99
     }
 
@@ -28,7 +24,6 @@ namespace CefSharp
 
     public interface ICompletionCallback
     {
-        void OnComplete();
     }
 
     public interface ICookieManager
@@ -41,14 +36,13 @@ namespace CefSharp
     /// </summary>
     public static class Cef
     {
+        /// <summary>
+        /// The stand-in browser keeps no cookies.
+        /// </summary>
         private class CookieManager : ICookieManager
         {
-            public string StoragePath { get; private set; }
-
             public bool SetStoragePath(string path, bool persistSessionCookies, ICompletionCallback callback = null)
             {
-                StoragePath = path;
-                callback?.OnComplete();
                 return true;
             }
         }
