@@ -76,13 +76,26 @@ namespace CefSharp.WinForms
     {
         private readonly ListBox links = new ListBox() { Dock = DockStyle.Fill };
         private Uri[] linkUris = new Uri[0];
+        private bool started;
 
         public ChromiumWebBrowser(string address)
         {
             Controls.Add(links);
             links.DoubleClick += (s, e) => OpenSelectedLink();
             links.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) OpenSelectedLink(); };
-            Load(address);
+            // As in the real browser, the first address loads once the control has its window, so
+            // the page's answer always has a window to be shown in.
+            Address = address;
+        }
+
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            if (!started)
+            {
+                started = true;
+                Load(Address);
+            }
         }
 
         public string Address { get; private set; }
