@@ -179,7 +179,7 @@ namespace acad_mivovo
             }
             catch
             {
-                Application.DocumentManager.MdiActiveDocument.Editor.WriteMessage("\n" + Localizations.Strings.ErrIconsNotLoaded);
+                Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + Localizations.Strings.ErrIconsNotLoaded);
             }
            
         }

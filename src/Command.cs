@@ -146,8 +146,8 @@ namespace acad_mivovo
             catch (System.Exception er)
             {
                 // Any failure, including missing cadastre data, is reported on the command line
-                // instead of being thrown back into the form.
-                doc.Editor.WriteMessage(Strings.ErrDuringGen + ":\n" + er.Message + "\n");
+                // (when a drawing is open) instead of being thrown back into the form.
+                doc?.Editor.WriteMessage(Strings.ErrDuringGen + ":\n" + er.Message + "\n");
             }
             finally
             {

@@ -31,8 +31,9 @@ namespace acad_mivovo
                     // and scale passed in only apply the first time.
                     if (txtTab.Has(name))
                     {
+                        txtId = txtTab[name];
                         tx.Abort(); 
-                        return txtTab[name];
+                        return txtId;
                     }
 
                     TextStyleTableRecord newTxtRec = new TextStyleTableRecord();

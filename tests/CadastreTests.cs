@@ -78,7 +78,8 @@ namespace Tests
     <text x=""101"" y=""201"" font-size=""2"" text-anchor=""sideways"">B</text>
   </g>
 </svg>");
-            List<Entity> added = Added(() => new MapGenerator().Generate(Cad.DocumentManager.MdiActiveDocument, svg, null, new ProgressForm()));
+            // Drawn with no progress form: the parameter is optional.
+            List<Entity> added = Added(() => new MapGenerator().Generate(Cad.DocumentManager.MdiActiveDocument, svg));
             var lines = added.OfType<Polyline>().ToList();
             Assert.True(lines[0].Closed);
             Assert.Equal(new Point2d(1000, 1000), lines[0].GetPoint2dAt(2));

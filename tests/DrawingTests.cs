@@ -84,8 +84,11 @@ namespace Tests
             Assert.Equal(new Point3d(30, 40, 0), wall.Position);
             List<Entity> entities = Host.Entities(wall.Name);
             Assert.Equal(new[] { "SR_SDK", "SR_IZOLACE", "SR_SDK" }, entities.OfType<Hatch>().Select(h => h.PatternName));
+            List<MText> texts = entities.OfType<MText>().ToList();
             Assert.Equal(new[] { "Sádrokarton", "Minerální vata", "Sádrokarton", "12.5 mm", "75 mm", "12.5 mm" },
-                entities.OfType<MText>().Select(m => m.Contents.Replace(',', '.')));
+                texts.Select(m => m.Contents.Replace(',', '.')));
+            // At scale 50 the thickness column ends the longest name's estimate (14 × 1.68 × 50) past the names.
+            Assert.Equal(texts[1].Location.X + 14 * 1.68 * 50, texts[4].Location.X, 6);
             Dictionary<string, AttributeReference> attributes = Attributes(wall);
             Assert.Equal("S1", attributes["OZNACENI_SKLADBY"].TextString);
             Assert.Equal("U = 0.45 W.m²/K", attributes["SOUCINITEL_U"].TextString);

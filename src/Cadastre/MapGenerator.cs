@@ -192,10 +192,9 @@ namespace acad_mivovo.Cadastre
                     }
                 }
 
-                // pf is used without a null check, so a drawing run needs a progress form even
-                // though the parameter defaults to null.
-                pf.SetMaximum(pathsCount);
-                pf.Format = Localizations.Strings.MapGenProgress;
+                // Without a progress form (the parameter defaults to null) nothing is reported.
+                pf?.SetMaximum(pathsCount);
+                if (pf != null) pf.Format = Localizations.Strings.MapGenProgress;
 
                 using (Transaction tx = targetDoc.Database.TransactionManager.StartTransaction())
                 {
@@ -235,7 +234,7 @@ namespace acad_mivovo.Cadastre
                                     DrawPolyline(subPath, svgOrigin, multiply, layerId, modelSpace, tx, targetDoc, hasParcelId);
                                 }
                             }
-                            pf.Increment();
+                            pf?.Increment();
                         }
 
                         foreach (Objects.Line line in group.Lines)
@@ -245,6 +244,7 @@ namespace acad_mivovo.Cadastre
                                 modelSpace.AppendEntity(lineEnt);
                                 tx.AddNewlyCreatedDBObject(lineEnt, true);
                             }
+                            pf?.Increment();
                         }
 
                         // create text
@@ -287,9 +287,9 @@ namespace acad_mivovo.Cadastre
                                         // otherwise long.Parse throws.
                                         this.AddExtensionDict(targetDoc, "parcel", lblId, long.Parse(label.Id, System.Globalization.CultureInfo.InvariantCulture));
                                     }
-                                    pf.Increment();
                                 }
                             }
+                            pf?.Increment();
                         }
 
                         // create symbols & uses
@@ -310,8 +310,10 @@ namespace acad_mivovo.Cadastre
                                     btr.Comments = symbol.Description;
                                     btr.Units = UnitsValue.Undefined;
                                     // The block table is opened read-only above and must be
-                                    // upgraded before a record can be added.
-                                    blockTable.UpgradeOpen();
+                                    // upgraded before a record can be added; after the first new
+                                    // symbol it is already open for write.
+                                    if (!blockTable.IsWriteEnabled)
+                                        blockTable.UpgradeOpen();
                                     blockTable.Add(btr);
                                     tx.AddNewlyCreatedDBObject(btr, true);
 
@@ -360,7 +362,7 @@ namespace acad_mivovo.Cadastre
                             {
                                 symbolId = blockTable[symbol.Id];
                             }
-                            pf.Increment();
+                            pf?.Increment();
                         }
 
                         // create uses
@@ -380,7 +382,7 @@ namespace acad_mivovo.Cadastre
                                     tx.AddNewlyCreatedDBObject(blkRef, true);
                                 }
                             }
-                            pf.Increment();
+                            pf?.Increment();
                         }
                     }
                     tx.Commit();

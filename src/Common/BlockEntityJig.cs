@@ -64,9 +64,10 @@ namespace acad_mivovo.Common
                         var adefId = atts[aRef.ObjectId];
                         AttributeDefinition aDef = tx.GetObject(adefId, OpenMode.ForRead) as AttributeDefinition;
                         aRef.SetAttributeFromBlock(aDef, br.BlockTransform);
-                        // The attribute is placed by offsetting the definition position by the
-                        // block position, so the tag layout keeps its spacing while dragged.
-                        aRef.Position = aDef.Position + br.Position.GetAsVector();
+                        // The attribute is placed by transforming the definition position with
+                        // the block, so the tag layout keeps its spacing, rotation and scale while
+                        // dragged.
+                        aRef.Position = aDef.Position.TransformBy(br.BlockTransform);
                         aRef.AdjustAlignment(br.Database);
                         if (field != null)
                         {

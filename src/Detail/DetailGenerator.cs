@@ -156,7 +156,7 @@ namespace acad_mivovo.Detail
                                                 throw new Exception("\n" + Strings.ErrEntityLoad);
                                             }
                                             // Only Lines and Polylines set the base point. With
-                                            // none of them the origin stays at (1e16, 1e16).
+                                            // none of them the origin is the drawing's origin.
                                             if (blkRef is Line || blkRef is Polyline)
                                             {
                                                 var extPt = blkRef.GeometricExtents.MinPoint;
@@ -180,7 +180,7 @@ namespace acad_mivovo.Detail
                                 }
                                 // The origin is the lower-left of that line work. Mins (5,20) and
                                 // (12,3) give (5,3), so the insertion point falls on that corner.
-                                acBlkTblRecNew.Origin = new Point3d(firstX, firstY, 0);
+                                acBlkTblRecNew.Origin = firstX < 1e16 ? new Point3d(firstX, firstY, 0) : Point3d.Origin;
                                 idColl.Add(newBlockId);
                             }
                         }

@@ -43,8 +43,8 @@ namespace acad_mivovo.Room
             {
                 var pl = tx.GetObject(curveId, OpenMode.ForRead) as Polyline;
                 // Only a closed polyline has a meaningful area; the cast gives null for other
-                // entity types.
-                if (pl.Closed == false)
+                // entity types, which get the same message.
+                if (pl == null || pl.Closed == false)
                 {
                     throw new Exception("\n" + Localizations.Strings.ErrCurveNotClosed);
                 }
@@ -257,8 +257,8 @@ namespace acad_mivovo.Room
         private int GetRoomNumber(string level, BlockTableRecord block, Transaction tx)
         {
             HashSet<int> existNums = new HashSet<int>();
-            // Counts only tags whose number starts with the given level and reads their last two
-            // digits.
+            // Counts only tags whose number starts with the given level and a dot, and reads their
+            // last two digits.
             ObjectIdCollection blockRefs = block.GetBlockReferenceIds(true, true);
             foreach (ObjectId id in blockRefs)
             {
@@ -270,9 +270,9 @@ namespace acad_mivovo.Room
                         {
                             if (string.Equals(attRef.Tag, "CISLO_MISTNOSTI"))
                             {
-                                if (attRef.TextString.StartsWith(level))
+                                if (attRef.TextString.StartsWith(level + "."))
                                 {
-                                    string number = System.Text.RegularExpressions.Regex.Replace(attRef.TextString, "^" + level + "\\.", string.Empty);
+                                    string number = System.Text.RegularExpressions.Regex.Replace(attRef.TextString, "^" + System.Text.RegularExpressions.Regex.Escape(level) + "\\.", string.Empty);
                                     var match = System.Text.RegularExpressions.Regex.Match(attRef.TextString, "\\d{2}$");
                                     if (match.Success)
                                     {

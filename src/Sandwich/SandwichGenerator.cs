@@ -25,7 +25,8 @@ namespace acad_mivovo.Sandwich
 
         /// <summary>
         /// targetDoc and downloadedFile are not read; all drawing goes to the active document. If
-        /// xmlFile is null or missing, sandwich stays null and the Scale read below throws.
+        /// xmlFile is null, missing or holds no sandwich, the sandwich-data-not-found error is
+        /// thrown.
         /// </summary>
         public void Generate(Document targetDoc, string downloadedFile, string xmlFile, ProgressForm pf = null)
         {
@@ -35,10 +36,10 @@ namespace acad_mivovo.Sandwich
             if (xmlFile != null && File.Exists(xmlFile))
             {
                 sandwich = XmlParser.DeserializeElement<Sandwich.Objects.Sandwich>(xmlFile);
-
-                if (sandwich == null)
-                    throw new Exception("\n" + Strings.ErrSandwichDataNotFound);
             }
+
+            if (sandwich == null)
+                throw new Exception("\n" + Strings.ErrSandwichDataNotFound);
 
             // Every size scales linearly with sandwich.Scale. At scale 50 the text heights are
             // 100, 150, 200 and 300, the strip length is 2000 and widthMultiplier is 2.
@@ -391,8 +392,8 @@ namespace acad_mivovo.Sandwich
                                     materialWidth.Contents = string.Format("{0} mm", materials[i].Width);
                                     materialWidth.Attachment = AttachmentPoint.MiddleRight;
                                     // The right-aligned thickness column lines up with the widest
-                                    // name estimate, itself scaled again by widthMultiplier.
-                                    materialWidth.Location = new Point3d(maxWidthNameLength * widthMultiplier + tagX + textHeight1 + textHeight1 / 2, position, 0);
+                                    // name estimate, which is already scaled by Scale.
+                                    materialWidth.Location = new Point3d(maxWidthNameLength + tagX + textHeight1 + textHeight1 / 2, position, 0);
                                     materialWidth.TextStyleId = txtStyle1;
                                     materialWidth.TextHeight = textHeight1;
                                     materialWidth.LayerId = sandwichTagLayerId;
@@ -415,8 +416,9 @@ namespace acad_mivovo.Sandwich
                                 ms.AppendEntity(br);
                                 tr.AddNewlyCreatedDBObject(br, true);
 
-                                // Annotative handling depends on the block's Annotative state.
-                                if (sandwichBlock.Annotative == AnnotativeStates.NotApplicable)
+                                // An annotative block gets the current annotation scale; any
+                                // other gets the unit factor as a uniform scale.
+                                if (sandwichBlock.Annotative == AnnotativeStates.True)
                                 {
                                     ObjectContextManager ocm = db.ObjectContextManager;
                                     ObjectContextCollection occ = ocm.GetContextCollection("ACDB_ANNOTATIONSCALES");

@@ -45,7 +45,7 @@ namespace acad_mivovo.Setting
 			cbbFonts.DataSource = fonts;
 			// If the saved font is not installed, FirstOrDefault yields null and the combo box
 			// keeps its default selection.
-			cbbFonts.SelectedItem = fonts.Where(x => x == settings.Font).FirstOrDefault();
+			cbbFonts.SelectedItem = fonts.Where(x => x == settings.Font).FirstOrDefault() ?? cbbFonts.SelectedItem;
 
 			var scales = new string[] { "1:50", "1:100" };
 			cbbScale.DataSource = scales;
@@ -75,12 +75,14 @@ namespace acad_mivovo.Setting
 		private void LoadFonts()
 		{
 			fonts = new List<string>();
-			System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection();
-			var ff = ifc.Families;
-			int countFF = ff.Length;
-			for (int i = 0; i < countFF; i++)
+			using (System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection())
 			{
-				fonts.Add(ff[i].Name);
+				var ff = ifc.Families;
+				int countFF = ff.Length;
+				for (int i = 0; i < countFF; i++)
+				{
+					fonts.Add(ff[i].Name);
+				}
 			}
 		}
 

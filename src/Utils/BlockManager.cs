@@ -70,10 +70,9 @@ namespace acad_mivovo.Utils
 					spaceBlockTableRecord.AppendEntity(br);
 
 					tx.AddNewlyCreatedDBObject(br, true);
-					// This branch runs for non-annotative blocks, adding the current annotation
-					// scale context to the reference; the other branch applies the unit factor as
-					// a uniform scale.
-					if (btr.Annotative == AnnotativeStates.False)
+					// An annotative block gets the current annotation scale context; any other
+					// gets the unit factor as a uniform scale.
+					if (btr.Annotative == AnnotativeStates.True)
 					{
 						ObjectContextManager ocm = doc.Database.ObjectContextManager;
 						ObjectContextCollection occ = ocm.GetContextCollection(annoScalesDict);

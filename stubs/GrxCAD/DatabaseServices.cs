@@ -111,7 +111,7 @@ namespace GrxCAD.DatabaseServices
 
         public DBObject GetObject(OpenMode mode)
         {
-            return target;
+            return target?.Open(mode);
         }
 
         public static bool operator ==(ObjectId a, ObjectId b)
@@ -200,12 +200,30 @@ namespace GrxCAD.DatabaseServices
             database.AddObject(extensionDictionary);
         }
 
+        /// <summary>
+        /// Set by GetObject(ForWrite) or UpgradeOpen; cleared by DowngradeOpen or when the outermost
+        /// transaction that opened it ends.
+        /// </summary>
+        public bool IsWriteEnabled { get; internal set; }
+
+        internal DBObject Open(OpenMode mode)
+        {
+            if (mode == OpenMode.ForWrite && !IsWriteEnabled)
+            {
+                IsWriteEnabled = true;
+                database?.TransactionManager.Top?.TrackOpened(this);
+            }
+            return this;
+        }
+
         public void UpgradeOpen()
         {
+            Open(OpenMode.ForWrite);
         }
 
         public void DowngradeOpen()
         {
+            IsWriteEnabled = false;
         }
 
         public void Erase(bool erasing)
@@ -262,7 +280,8 @@ namespace GrxCAD.DatabaseServices
     }
 
     /// <summary>
-    /// Keeps the objects added to the database while it is the innermost open transaction. Commit
+    /// Keeps the objects added to the database (and those opened for write) while it is the
+    /// innermost open transaction; an outermost Commit or an Abort closes the opened ones. Commit
     /// hands them to the enclosing transaction (so an outer abort still takes them back, as in the
     /// host); Abort, or Dispose without Commit, erases them.
     /// </summary>
@@ -270,6 +289,7 @@ namespace GrxCAD.DatabaseServices
     {
         private readonly TransactionManager manager;
         private readonly List<DBObject> added = new List<DBObject>();
+        private readonly List<DBObject> opened = new List<DBObject>();
         private bool ended;
 
         internal Transaction(TransactionManager manager)
@@ -279,12 +299,12 @@ namespace GrxCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode)
         {
-            return id.Target;
+            return id.Target?.Open(mode);
         }
 
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
-            return id.Target;
+            return id.Target?.Open(mode);
         }
 
         /// <summary>Nothing to do: the object was taken on when it was added to the database.</summary>
@@ -302,6 +322,11 @@ namespace GrxCAD.DatabaseServices
                 {
                     parent.Track(obj);
                 }
+                opened.ForEach(parent.TrackOpened);
+            }
+            else
+            {
+                opened.ForEach(obj => obj.IsWriteEnabled = false);
             }
         }
 
@@ -317,6 +342,7 @@ namespace GrxCAD.DatabaseServices
             {
                 obj.erased = true;
             }
+            opened.ForEach(obj => obj.IsWriteEnabled = false);
         }
 
         public void Dispose()
@@ -327,6 +353,11 @@ namespace GrxCAD.DatabaseServices
         internal void Track(DBObject obj)
         {
             added.Add(obj);
+        }
+
+        internal void TrackOpened(DBObject obj)
+        {
+            opened.Add(obj);
         }
     }
 

@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace acad_mivovo.Common.Proxy
 {
     /// <summary>
@@ -17,6 +19,7 @@ namespace acad_mivovo.Common.Proxy
     /// <summary>
     /// Nastavení připojení proxy serveru pro URT Downloader
     /// </summary>
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     public struct InternetProxyInfo
     {
         public InternetOpenType AccessType;
