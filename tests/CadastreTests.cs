@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using acad_mivovo;
 using acad_mivovo.Cadastre;
 using acad_mivovo.Common;
-using acad_mivovo.Common.Controls;
 using acad_mivovo.Common.Handlers;
 using acad_mivovo.Localizations;
 using CefSharp.WinForms;
