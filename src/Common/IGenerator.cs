@@ -1,15 +1,5 @@
-using System.Drawing.Drawing2D;
-using System.Windows.Forms;
-using acad_mivovo.Localizations;
 using acad_mivovo.Common.Controls;
-
-
-using GrxCAD.DatabaseServices;
-using GrxCAD.Geometry;
 using GrxCAD.ApplicationServices;
-using GrxCAD.Runtime;
-using acad = GrxCAD.ApplicationServices.Application;
-using doc = GrxCAD.ApplicationServices.Document;
 
 namespace acad_mivovo.Common
 {
@@ -25,12 +15,12 @@ namespace acad_mivovo.Common
         /// <param name="downloadedFile">cesta ke staženému souboru</param>
         /// <param name="xmlFile">cesta k xml souboru</param>
         /// <param name="pf">formulář průběhu</param>
-        void Generate(doc targetDoc, string downloadedFile, string xmlFile, ProgressForm pf);
+        void Generate(Document targetDoc, string downloadedFile, string xmlFile, ProgressForm pf);
 
         /// <summary>
         /// Zobrazení zprávy v cílovém výkresu
         /// </summary>
         /// <param name="targetDoc">cílový výkres</param>
-        void ShowMessage(doc targetDoc);
+        void ShowMessage(Document targetDoc);
     }
 }

@@ -1,15 +1,4 @@
-using acad_mivovo.Localizations;
-using acad_mivovo.Common.Controls;
-using System.Security.Cryptography;
-using acad_mivovo.Common;
 using CefSharp;
-
-using GrxCAD.DatabaseServices;
-using GrxCAD.Runtime;
-using GrxCAD.Geometry;
-using cad = GrxCAD.EditorInput.Editor;
-using doc = GrxCAD.ApplicationServices.Document;
-using acad = GrxCAD.ApplicationServices.Application;
 
 namespace acad_mivovo.Common.Handlers
 {
