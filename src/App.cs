@@ -152,9 +152,9 @@ namespace acad_mivovo
             try
             {
                 GcadApplication gs = (GcadApplication)Application.AcadApplication;
-                GcadMenuGroups gmgrps = gs.MenuGroups;
+                GcadMenuGroups menuGroups = gs.MenuGroups;
                 bool foundMenu = false;
-                foreach (GcadMenuGroup item in gmgrps)
+                foreach (GcadMenuGroup item in menuGroups)
                 {
                     if (item != null)
                     {

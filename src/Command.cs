@@ -116,8 +116,8 @@ namespace acad_mivovo
                         // The VFK file is first converted to an SVG next to it; the generator then
                         // reads that SVG, whose name is the download path with ".vfk" replaced by
                         // ".svg".
-                        bool exCadData = new VfkParser().CreateSvg(e);
-                        if (exCadData == false)
+                        bool cadastreDataExists = new VfkParser().CreateSvg(e);
+                        if (cadastreDataExists == false)
                         {
                             throw new FileNotFoundException("\n" + Strings.ErrCadastreDataNotFound);
                         }
@@ -205,10 +205,10 @@ namespace acad_mivovo
             MapGenerator mGen = new MapGenerator();
             // The parcel id is read from the entity's extension dictionary under the key "parcel";
             // an entity without it gives 0 and nothing is opened.
-            long reId = Convert.ToInt64(mGen.GetExtensionDict(doc, "parcel", per.ObjectId, DxfCode.Int64));
-            if (reId != 0)
+            long parcelId = Convert.ToInt64(mGen.GetExtensionDict(doc, "parcel", per.ObjectId, DxfCode.Int64));
+            if (parcelId != 0)
             {
-                Process.Start($"http://nahlizenidokn.cuzk.cz/ZobrazObjekt.aspx?&typ=parcela&id={reId}");
+                Process.Start($"http://nahlizenidokn.cuzk.cz/ZobrazObjekt.aspx?&typ=parcela&id={parcelId}");
             }
         }
 

@@ -105,8 +105,7 @@ namespace acad_mivovo {
     /// </summary>
     public void SetZwLocale(int localeId)
     {
-      int l = localeId;
-      if (l == 1029) { locale = "cs-CZ"; return; }
+      if (localeId == 1029) { locale = "cs-CZ"; return; }
 
       locale = "en-US";
     }
@@ -223,8 +222,7 @@ namespace acad_mivovo {
     {
       get
       {
-        string version = "2017";
-        return version;
+        return "2017";
       }
     }
   }

@@ -60,7 +60,7 @@ namespace acad_mivovo
 
                 // A missing file is reported through the same wrapper below, so callers see a
                 // plain Exception with the formatted message.
-                throw new FileNotFoundException(String.Format(Strings.ErrFileNameNotFound, file.ToString()));
+                throw new FileNotFoundException(String.Format(Strings.ErrFileNameNotFound, file));
             }
             catch(Exception ex)
             {

@@ -40,7 +40,7 @@ namespace acad_mivovo.Cadastre
             {
                 using (Transaction tx = doc.Database.TransactionManager.StartTransaction())
                 {
-                    DBObject dbObject = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+                    DBObject dbObject = tx.GetObject(entId, OpenMode.ForRead);
                     // The dictionary is created only once per object; the object is upgraded for
                     // the write and downgraded again so later code sees it read-only.
                     if (dbObject.ExtensionDictionary == ObjectId.Null)
@@ -81,7 +81,7 @@ namespace acad_mivovo.Cadastre
             {
                 using (Transaction tx = doc.Database.TransactionManager.StartTransaction())
                 {
-                    DBObject entObj = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+                    DBObject entObj = tx.GetObject(entId, OpenMode.ForRead);
                     if (entObj.ExtensionDictionary != ObjectId.Null)
                     {
                         DBDictionary dbDictionary = (DBDictionary)tx.GetObject(entObj.ExtensionDictionary, OpenMode.ForRead);
@@ -165,7 +165,7 @@ namespace acad_mivovo.Cadastre
                     }
 
                     // create textstyle objectid
-                    ObjectId ttyleObjectId = ObjectId.Null;
+                    ObjectId textStyleObjectId = ObjectId.Null;
                     if (!string.IsNullOrEmpty(group.TextStyle))
                     {
                         string textStyle = group.TextStyle;
@@ -182,13 +182,13 @@ namespace acad_mivovo.Cadastre
                         }
                         // Style height is the SVG font size in drawing units, for example 2.5 at
                         // Units 1000 gives 2500.
-                        ttyleObjectId = styleManager.CreateTextStyle(targetDoc, textStyle, group.FontSize * multiply, settings.Font, group.IsBold, group.IsItalic, settings.WidthFactor);
+                        textStyleObjectId = styleManager.CreateTextStyle(targetDoc, textStyle, group.FontSize * multiply, settings.Font, group.IsBold, group.IsItalic, settings.WidthFactor);
                     }
                     // The dictionary is keyed by the name without suffix, because the second pass
                     // looks it up by group.TextStyle.
                     if (!string.IsNullOrEmpty(group.TextStyle) && !svgTextStyleDict.ContainsKey(group.TextStyle))
                     {
-                        svgTextStyleDict.Add(group.TextStyle, ttyleObjectId);
+                        svgTextStyleDict.Add(group.TextStyle, textStyleObjectId);
                     }
                 }
 
@@ -204,7 +204,7 @@ namespace acad_mivovo.Cadastre
                     foreach (var group in svg.Groups)
                     {
                         // create polylines
-                        bool hasParcelId = group.Layer == "BT_text_parcel" || group.Layer == "BT_hranice_parcel" ? true : false;
+                        bool hasParcelId = group.Layer == "BT_text_parcel" || group.Layer == "BT_hranice_parcel";
 
                         // get layerId
                         ObjectId layerId = targetDoc.Database.Clayer;
@@ -296,7 +296,7 @@ namespace acad_mivovo.Cadastre
                         Point zeroPoint = new Point() { X = 0, Y = 0 };
                         // Block contents are drawn at scale 1 about the zero point; each insert
                         // applies the Units factor through its scale instead.
-                        double multiply1 = 1;
+                        double symbolMultiply = 1;
                         foreach (Symbol symbol in group.Symbols)
                         {
                             ObjectId symbolId = ObjectId.Null;
@@ -324,10 +324,10 @@ namespace acad_mivovo.Cadastre
                                         {
                                             // Symbol paths are built open regardless of
                                             // path.Closed.
-                                            using (Polyline arcPl = GetPolyline(path, zeroPoint, multiply1, layerId, false))
+                                            using (Polyline symbolPl = GetPolyline(path, zeroPoint, symbolMultiply, layerId, false))
                                             {
-                                                btr.AppendEntity(arcPl);
-                                                tx.AddNewlyCreatedDBObject(arcPl, true);
+                                                btr.AppendEntity(symbolPl);
+                                                tx.AddNewlyCreatedDBObject(symbolPl, true);
                                             }
                                         }
                                     }
@@ -337,7 +337,7 @@ namespace acad_mivovo.Cadastre
                                     {
                                         foreach (Objects.Circle circle in symbol.Circles)
                                         {
-                                            using (Circle circEnt = GetCircle(circle, zeroPoint, multiply1, layerId))
+                                            using (Circle circEnt = GetCircle(circle, zeroPoint, symbolMultiply, layerId))
                                             {
                                                 btr.AppendEntity(circEnt);
                                                 tx.AddNewlyCreatedDBObject(circEnt, true);
@@ -349,7 +349,7 @@ namespace acad_mivovo.Cadastre
                                     {
                                         foreach (Objects.Line line in symbol.Lines)
                                         {
-                                            using (Line lineEnt = GetLine(line, zeroPoint, multiply1, layerId))
+                                            using (Line lineEnt = GetLine(line, zeroPoint, symbolMultiply, layerId))
                                             {
                                                 btr.AppendEntity(lineEnt);
                                                 tx.AddNewlyCreatedDBObject(lineEnt, true);

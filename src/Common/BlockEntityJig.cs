@@ -24,7 +24,7 @@ namespace acad_mivovo.Common
 
         #endregion
 
-        #region Contructors
+        #region Constructors
 
         public BlockEntityJig(Matrix3d ucs, Transaction tx, BlockReference br, System.Collections.Generic.Dictionary<ObjectId, ObjectId> atts) : base(br)
         {
@@ -40,7 +40,7 @@ namespace acad_mivovo.Common
 
         protected override bool Update()
         {
-            var br = (Entity as BlockReference);
+            var br = Entity as BlockReference;
             // pos is kept in UCS coordinates and converted to world coordinates here.
             br.Position = pos.TransformBy(ucs);
             if (br.AttributeCollection.Count > 0)

@@ -66,7 +66,7 @@ namespace acad_mivovo.Detail
                     // The id is read back from the target, so the block that already existed there
                     // is returned when the clone was skipped.
                     blockId = blockTable[blockName];
-                    using (BlockTableRecord blockReference = (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForRead))
+                    using (BlockTableRecord blockDef = (BlockTableRecord)tr.GetObject(blockId, OpenMode.ForRead))
                     {
                         
                     }
@@ -92,11 +92,11 @@ namespace acad_mivovo.Detail
                 throw new Exception("\n" + Strings.DwgNotExists);
             }
 
-            Objects.Detail detailId = null;
+            Objects.Detail detail = null;
             if (xmlFile != null && File.Exists(xmlFile))
             {
-                detailId = XmlParser.DeserializeElement<Objects.Detail>(xmlFile);
-                if (detailId == null)
+                detail = XmlParser.DeserializeElement<Objects.Detail>(xmlFile);
+                if (detail == null)
                 {
                     throw new Exception("\n" + Strings.DetailIdNotFound);
                 }
@@ -106,18 +106,18 @@ namespace acad_mivovo.Detail
             using (var tempDb = new Database(false, true))
             {
                 tempDb.ReadDwgFile(downloadedFile, FileShare.ReadWrite, true, "");
-                using (Transaction _transaction = tempDb.TransactionManager.StartTransaction())
+                using (Transaction transaction = tempDb.TransactionManager.StartTransaction())
                 {
                     List<ObjectId> addedLayers = null;
 
                     // Listed layer names that are missing from the drawing are skipped. If none
                     // match, the list is empty rather than null, so no entity is copied.
-                    if (detailId != null && detailId.Layers != null && detailId.Layers.Count> 0)
+                    if (detail != null && detail.Layers != null && detail.Layers.Count> 0)
                     {
                         addedLayers = new List<ObjectId>();
-                        using (LayerTable tbl = _transaction.GetObject(tempDb.LayerTableId, OpenMode.ForRead) as LayerTable)
+                        using (LayerTable tbl = transaction.GetObject(tempDb.LayerTableId, OpenMode.ForRead) as LayerTable)
                         {
-                            foreach (string layerName in detailId.Layers)
+                            foreach (string layerName in detail.Layers)
                             {
                                 if (tbl.Has(layerName))
                                 {
@@ -128,9 +128,9 @@ namespace acad_mivovo.Detail
                         }
                     }
 
-                    using (var acBlkTbl = _transaction.GetObject(tempDb.BlockTableId, OpenMode.ForRead) as BlockTable)
+                    using (var acBlkTbl = transaction.GetObject(tempDb.BlockTableId, OpenMode.ForRead) as BlockTable)
                     {
-                        using (var acBlkTblRec = _transaction.GetObject(acBlkTbl[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord)
+                        using (var acBlkTblRec = transaction.GetObject(acBlkTbl[BlockTableRecord.ModelSpace], OpenMode.ForRead) as BlockTableRecord)
                         {
                             using (var acBlkTblRecNew = new BlockTableRecord())
                             {
@@ -140,26 +140,26 @@ namespace acad_mivovo.Detail
 
                                 newBlockId = acBlkTbl.Add(acBlkTblRecNew);
 
-                                _transaction.AddNewlyCreatedDBObject(acBlkTblRecNew, true);
+                                transaction.AddNewlyCreatedDBObject(acBlkTblRecNew, true);
                                 // Start values above any real coordinate, so the first Line or
                                 // Polyline sets the minimum.
                                 var firstX = 1e16;
                                 var firstY = 1e16;
                                 foreach (var blkId in acBlkTblRec)
                                 {
-                                    using (var blkRef = blkId.GetObject(OpenMode.ForRead) as Entity)
+                                    using (var entity = blkId.GetObject(OpenMode.ForRead) as Entity)
                                     {
-                                        if (addedLayers == null || addedLayers.Contains(blkRef.LayerId))
+                                        if (addedLayers == null || addedLayers.Contains(entity.LayerId))
                                         {
-                                            if (blkRef == null)
+                                            if (entity == null)
                                             {
                                                 throw new Exception("\n" + Strings.ErrEntityLoad);
                                             }
                                             // Only Lines and Polylines set the base point. With
                                             // none of them the origin is the drawing's origin.
-                                            if (blkRef is Line || blkRef is Polyline)
+                                            if (entity is Line || entity is Polyline)
                                             {
-                                                var extPt = blkRef.GeometricExtents.MinPoint;
+                                                var extPt = entity.GeometricExtents.MinPoint;
                                                 if (extPt.X < firstX)
                                                 {
                                                     firstX = extPt.X;
@@ -169,12 +169,12 @@ namespace acad_mivovo.Detail
                                                     firstY = extPt.Y;
                                                 }
                                             }
-                                            var newEntity = blkRef.Clone() as Entity;
+                                            var newEntity = entity.Clone() as Entity;
 
 
 
                                             acBlkTblRecNew.AppendEntity(newEntity);
-                                            _transaction.AddNewlyCreatedDBObject(newEntity, true);
+                                            transaction.AddNewlyCreatedDBObject(newEntity, true);
                                         }
                                     }
                                 }
@@ -186,20 +186,20 @@ namespace acad_mivovo.Detail
                         }
 
                     }
-                    _transaction.Commit();
+                    transaction.Commit();
                 }
                 // Layers are renamed in the side database before cloning. The entities keep their
                 // layer ids, and the prefixed names stop Ignore from merging them into target
                 // layers of the same name.
-                using (Transaction _transaction = tempDb.TransactionManager.StartTransaction())
+                using (Transaction transaction = tempDb.TransactionManager.StartTransaction())
                 {
                     // Open the Layer table for Write
-                    using (LayerTable acLyrTbl = _transaction.GetObject(tempDb.LayerTableId, OpenMode.ForWrite) as LayerTable)
+                    using (LayerTable acLyrTbl = transaction.GetObject(tempDb.LayerTableId, OpenMode.ForWrite) as LayerTable)
                     {
                         foreach (ObjectId acObjId in acLyrTbl)
                         {
 
-                            using (LayerTableRecord acLyrTblRec = _transaction.GetObject(acObjId, OpenMode.ForWrite) as LayerTableRecord)
+                            using (LayerTableRecord acLyrTblRec = transaction.GetObject(acObjId, OpenMode.ForWrite) as LayerTableRecord)
                             {
 
                                 // Layer "0" cannot be renamed in a DWG.
@@ -213,7 +213,7 @@ namespace acad_mivovo.Detail
                             }
                         }
                     }
-                    _transaction.Commit();
+                    transaction.Commit();
                 }
                 if (idColl.Count != 0)
                 {
@@ -234,21 +234,21 @@ namespace acad_mivovo.Detail
                 using (BlockTable acBlkTbl = (BlockTable)tr.GetObject(targetDoc.Database.BlockTableId, OpenMode.ForRead))
                 {
                     newBlockId = acBlkTbl[blkName];
-                    using (BlockTableRecord blockReference = (BlockTableRecord)tr.GetObject(newBlockId, OpenMode.ForRead))
+                    using (BlockTableRecord blockDef = (BlockTableRecord)tr.GetObject(newBlockId, OpenMode.ForRead))
                     {
-                        if (blockReference != null)
+                        if (blockDef != null)
                         {
-                            var acInSet = new InsertBlockJig();
+                            var jig = new InsertBlockJig();
 
                             Point3d origin;
                             // Only an OK result inserts a reference. On cancel the block
                             // definition stays in the target, since the commit below still runs.
-                            var res = acInSet.DragMe(blockReference.ObjectId, out origin);
+                            var res = jig.DragMe(blockDef.ObjectId, out origin);
                             if (res.Status == PromptStatus.OK)
                             {
                                 using (BlockTableRecord space = (BlockTableRecord)tr.GetObject(targetDoc.Database.CurrentSpaceId, OpenMode.ForWrite))
                                 {
-                                    using (BlockReference br = new BlockReference(origin, blockReference.ObjectId))
+                                    using (BlockReference br = new BlockReference(origin, blockDef.ObjectId))
                                     {
                                         space.AppendEntity(br);
                                         tr.AddNewlyCreatedDBObject(br, true);

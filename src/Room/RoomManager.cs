@@ -38,7 +38,7 @@ namespace acad_mivovo.Room
 
         public void InsertRoomTag(Document doc, ObjectId curveId, string blockName)
         {
-            var plgCnv = Properties.Settings.Default;
+            var settings = Properties.Settings.Default;
             using (Transaction tx = doc.Database.TransactionManager.StartTransaction())
             {
                 var pl = tx.GetObject(curveId, OpenMode.ForRead) as Polyline;
@@ -67,13 +67,13 @@ namespace acad_mivovo.Room
                 if (levelResult.Status != PromptStatus.OK) return;
                 App.roomLevel = levelResult.StringResult;
 
-                StyleManager stLM = new StyleManager();
+                StyleManager styleManager = new StyleManager();
                 // Text style and tag block are named after the scale from Settings, so each scale
                 // gets its own style and block and existing ones are reused.
-                ObjectId txtStyleId = stLM.CreateTextStyle(doc, $"BT_{plgCnv.Scale}", plgCnv.Scale * 3, plgCnv.Font, false, false, plgCnv.WidthFactor);
+                ObjectId txtStyleId = styleManager.CreateTextStyle(doc, $"BT_{settings.Scale}", settings.Scale * 3, settings.Font, false, false, settings.WidthFactor);
 
-                LayerManager laman = new LayerManager();
-                ObjectId tagLayerId = laman.CreateLayer(
+                LayerManager layerManager = new LayerManager();
+                ObjectId tagLayerId = layerManager.CreateLayer(
                     doc,
                     "BT_" + Localizations.Strings.RoomTagBlock,
                     Color.FromColorIndex(ColorMethod.ByAci, 131),
@@ -89,7 +89,6 @@ namespace acad_mivovo.Room
                 // reference is added, so the new tag does not count itself.
                 int roomNumber = GetRoomNumber(levelResult.StringResult, blockDef, tx);
 
-                var modelSpace = (BlockTableRecord)tx.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite);
                 Field areaField = GetAreaField(pl);
 
                 using (var curSpaceBlock = tx.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord)
@@ -177,9 +176,9 @@ namespace acad_mivovo.Room
             ObjectId layerId,
             ObjectId textStyleId) 
         {
-            var plgCnv = Properties.Settings.Default;
+            var settings = Properties.Settings.Default;
             // The block name carries the scale; for example scale 50 gives a name ending in "_50".
-            blockName = $"{blockName}_{plgCnv.Scale}";
+            blockName = $"{blockName}_{settings.Scale}";
             ObjectId blockId = ObjectId.Null;
             if (bt.Has(blockName))
             {
@@ -195,47 +194,47 @@ namespace acad_mivovo.Room
                     blockId = bt.Add(bTableRec);
                     tx.AddNewlyCreatedDBObject(bTableRec, true);
 
-                    BlockAttribute attrb = new BlockAttribute();
-                    attrb.Text = "000";
-                    attrb.Tag = "CISLO_MISTNOSTI";
-                    attrb.Prompt = Localizations.Strings.RoomNumber;
-                    attrb.TextHeight = plgCnv.Scale * 4;
-                    attrb.WidthFactor = plgCnv.WidthFactor;
-                    blockManager.CreateAttribute(bTableRec, new Point3d(0, 0, 0), attrb, layerId, textStyleId);
+                    BlockAttribute numberAttr = new BlockAttribute();
+                    numberAttr.Text = "000";
+                    numberAttr.Tag = "CISLO_MISTNOSTI";
+                    numberAttr.Prompt = Localizations.Strings.RoomNumber;
+                    numberAttr.TextHeight = settings.Scale * 4;
+                    numberAttr.WidthFactor = settings.WidthFactor;
+                    blockManager.CreateAttribute(bTableRec, new Point3d(0, 0, 0), numberAttr, layerId, textStyleId);
 
-                    BlockAttribute attrb2 = new BlockAttribute();
-                    attrb2.Text = Localizations.Strings.Room;
-                    attrb2.Tag = "NAZEV_MISTNOSTI";
-                    attrb2.Prompt = Localizations.Strings.RoomName;
-                    attrb2.TextHeight = plgCnv.Scale * 3;
-                    attrb2.WidthFactor = plgCnv.WidthFactor;
-                    attrb2.IsHidden = !plgCnv.RName;
+                    BlockAttribute nameAttr = new BlockAttribute();
+                    nameAttr.Text = Localizations.Strings.Room;
+                    nameAttr.Tag = "NAZEV_MISTNOSTI";
+                    nameAttr.Prompt = Localizations.Strings.RoomName;
+                    nameAttr.TextHeight = settings.Scale * 3;
+                    nameAttr.WidthFactor = settings.WidthFactor;
+                    nameAttr.IsHidden = !settings.RName;
                     // Attributes are stacked below the number at offsets proportional to the
                     // scale: name at -6, area at -10.5, then the hidden extras from -13 down in
                     // steps of 1.5 (scale 1 gives -13, -14.5, -16 and so on).
-                    blockManager.CreateAttribute(bTableRec, new Point3d(0, plgCnv.Scale * -6, 0), attrb2, layerId, textStyleId);
+                    blockManager.CreateAttribute(bTableRec, new Point3d(0, settings.Scale * -6, 0), nameAttr, layerId, textStyleId);
 
-                    BlockAttribute attrb3 = new BlockAttribute();
-                    attrb3.Text = "";
-                    attrb3.Tag = "PLOCHA_MISTNOSTI";
-                    attrb3.Prompt = Localizations.Strings.RoomArea;
-                    attrb3.TextHeight = plgCnv.Scale * 2;
-                    attrb3.WidthFactor = plgCnv.WidthFactor;
-                    attrb3.IsHidden = !plgCnv.RArea;
-                    blockManager.CreateAttribute(bTableRec, new Point3d(0, plgCnv.Scale * -10.5, 0), attrb3, layerId, textStyleId);
+                    BlockAttribute areaAttr = new BlockAttribute();
+                    areaAttr.Text = "";
+                    areaAttr.Tag = "PLOCHA_MISTNOSTI";
+                    areaAttr.Prompt = Localizations.Strings.RoomArea;
+                    areaAttr.TextHeight = settings.Scale * 2;
+                    areaAttr.WidthFactor = settings.WidthFactor;
+                    areaAttr.IsHidden = !settings.RArea;
+                    blockManager.CreateAttribute(bTableRec, new Point3d(0, settings.Scale * -10.5, 0), areaAttr, layerId, textStyleId);
 
-                    var attrbs = new List<BlockAttribute>();
-                    attrbs.Add(new BlockAttribute() { Text = "", Tag = "ID_KRIVKY", Prompt = Localizations.Strings.CurveId, TextHeight = plgCnv.Scale, WidthFactor = 1, IsHidden = true, AbsolutelyHidden = true });
-                    attrbs.Add(new BlockAttribute() { Text = "", Tag = "PODLAHA", Prompt = Localizations.Strings.Floor, TextHeight = plgCnv.Scale, WidthFactor = 1, IsHidden = true });
-                    attrbs.Add(new BlockAttribute() { Text = "", Tag = "STENY", Prompt = Localizations.Strings.Walls, TextHeight = plgCnv.Scale, WidthFactor = 1, IsHidden = true });
-                    attrbs.Add(new BlockAttribute() { Text = "", Tag = "STROP", Prompt = Localizations.Strings.Ceiling, TextHeight = plgCnv.Scale, WidthFactor = 1, IsHidden = true });
-                    attrbs.Add(new BlockAttribute() { Text = "", Tag = "POZNAMKA", Prompt = Localizations.Strings.Note, TextHeight = plgCnv.Scale, WidthFactor = 1, IsHidden = true });
+                    var extraAttrs = new List<BlockAttribute>();
+                    extraAttrs.Add(new BlockAttribute() { Text = "", Tag = "ID_KRIVKY", Prompt = Localizations.Strings.CurveId, TextHeight = settings.Scale, WidthFactor = 1, IsHidden = true, AbsolutelyHidden = true });
+                    extraAttrs.Add(new BlockAttribute() { Text = "", Tag = "PODLAHA", Prompt = Localizations.Strings.Floor, TextHeight = settings.Scale, WidthFactor = 1, IsHidden = true });
+                    extraAttrs.Add(new BlockAttribute() { Text = "", Tag = "STENY", Prompt = Localizations.Strings.Walls, TextHeight = settings.Scale, WidthFactor = 1, IsHidden = true });
+                    extraAttrs.Add(new BlockAttribute() { Text = "", Tag = "STROP", Prompt = Localizations.Strings.Ceiling, TextHeight = settings.Scale, WidthFactor = 1, IsHidden = true });
+                    extraAttrs.Add(new BlockAttribute() { Text = "", Tag = "POZNAMKA", Prompt = Localizations.Strings.Note, TextHeight = settings.Scale, WidthFactor = 1, IsHidden = true });
                     
-                    double dX = -plgCnv.Scale * 13;
-                    foreach (var attDef in attrbs)
+                    double dY = -settings.Scale * 13;
+                    foreach (var attDef in extraAttrs)
                     {
-                        blockManager.CreateAttribute(bTableRec, new Point3d(0, dX, 0), attDef, layerId, textStyleId);
-                        dX -= plgCnv.Scale * 1.5;
+                        blockManager.CreateAttribute(bTableRec, new Point3d(0, dY, 0), attDef, layerId, textStyleId);
+                        dY -= settings.Scale * 1.5;
                     }
                 }
             }
@@ -245,11 +244,11 @@ namespace acad_mivovo.Room
         private Field GetAreaField(Polyline polyline)
         {
             // %<\AcObjProp.16.2 Object(%<\_ObjId 4359791120280576>%).Area \f "%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]">%
-            string ms = polyline.Id.OldIdPtr.ToString();
+            string objId = polyline.Id.OldIdPtr.ToString();
             // The field code reads the polyline's Area through its object id, shows two decimals
             // with the suffix " m²", and multiplies by 1e-6 to turn square drawing units into
             // square metres when the drawing is in millimetres.
-            Field fld = new Field($"%<\\AcObjProp.16.2 Object(%<\\_ObjId {ms}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%");
+            Field fld = new Field($"%<\\AcObjProp.16.2 Object(%<\\_ObjId {objId}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%");
             fld.Evaluate();
             return fld;
         }
@@ -272,7 +271,6 @@ namespace acad_mivovo.Room
                             {
                                 if (attRef.TextString.StartsWith(level + "."))
                                 {
-                                    string number = System.Text.RegularExpressions.Regex.Replace(attRef.TextString, "^" + System.Text.RegularExpressions.Regex.Escape(level) + "\\.", string.Empty);
                                     var match = System.Text.RegularExpressions.Regex.Match(attRef.TextString, "\\d{2}$");
                                     if (match.Success)
                                     {

@@ -64,7 +64,7 @@ namespace acad_mivovo.Sandwich
             StyleManager styleManager = new StyleManager();
             // The text style name includes the scale, so each scale gets its own style with a
             // matching height.
-            ObjectId txtStyle1 = styleManager.CreateTextStyle(doc, string.Format("BT_{0}", sandwich.Scale), textHeight1, settings.Font, false, false, settings.WidthFactor);
+            ObjectId txtStyleId = styleManager.CreateTextStyle(doc, string.Format("BT_{0}", sandwich.Scale), textHeight1, settings.Font, false, false, settings.WidthFactor);
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -200,20 +200,20 @@ namespace acad_mivovo.Sandwich
 
                         if (sandwich.SandwichType == SandwichType.Standard)
                         {
-                            tagX = 0 + position + textHeight4;
+                            tagX = position + textHeight4;
                             // The tag sits one text row above the legend: two rows of margin plus
                             // one row per layer. With 3 layers at height 200, tagY = 400 + 600 =
                             // 1000.
                             tagY = 2.0 * textHeight3 + textHeight3 * materials.Count;
 
-                            Polyline l = new Polyline(3);
-                            l.AddVertexAt(0, new Point2d(0 + firstMaterialWidth / 2, textHeight3), 0.0, 0.0, 0.0);
-                            l.AddVertexAt(1, new Point2d(tagX, textHeight3), 0.0, 0.0, 0.0);
-                            l.AddVertexAt(2, new Point2d(tagX, tagY), 0.0, 0.0, 0.0);
+                            Polyline leader = new Polyline(3);
+                            leader.AddVertexAt(0, new Point2d(firstMaterialWidth / 2, textHeight3), 0.0, 0.0, 0.0);
+                            leader.AddVertexAt(1, new Point2d(tagX, textHeight3), 0.0, 0.0, 0.0);
+                            leader.AddVertexAt(2, new Point2d(tagX, tagY), 0.0, 0.0, 0.0);
 
-                            l.LayerId = sandwichTagLayerId;
-                            sandwichBlock.AppendEntity(l);
-                            tr.AddNewlyCreatedDBObject(l, true);
+                            leader.LayerId = sandwichTagLayerId;
+                            sandwichBlock.AppendEntity(leader);
+                            tr.AddNewlyCreatedDBObject(leader, true);
                         }
                         else
                         {
@@ -222,13 +222,13 @@ namespace acad_mivovo.Sandwich
                             // entry.
                             tagY = position + textHeight3 + textHeight3 * materials.Count;
 
-                            Polyline l = new Polyline(2);
-                            l.AddVertexAt(0, new Point2d(textHeight3, 0 + firstMaterialWidth / 2), 0.0, 0.0, 0.0);
-                            l.AddVertexAt(1, new Point2d(textHeight3, tagY), 0.0, 0.0, 0.0);
+                            Polyline leader = new Polyline(2);
+                            leader.AddVertexAt(0, new Point2d(textHeight3, firstMaterialWidth / 2), 0.0, 0.0, 0.0);
+                            leader.AddVertexAt(1, new Point2d(textHeight3, tagY), 0.0, 0.0, 0.0);
 
-                            l.LayerId = sandwichTagLayerId;
-                            sandwichBlock.AppendEntity(l);
-                            tr.AddNewlyCreatedDBObject(l, true);
+                            leader.LayerId = sandwichTagLayerId;
+                            sandwichBlock.AppendEntity(leader);
+                            tr.AddNewlyCreatedDBObject(leader, true);
                         }
 
                         Circle circle = new Circle(new Point3d(tagX, tagY + textHeight3, 0), normal, textHeight3);
@@ -245,7 +245,7 @@ namespace acad_mivovo.Sandwich
                             tag.Verifiable = true;
                             tag.Preset = true;
 
-                            tag.TextStyleId = txtStyle1;
+                            tag.TextStyleId = txtStyleId;
                             tag.LayerId = sandwichTagLayerId;
                             tag.AlignmentPoint = new Point3d(tagX, tagY + textHeight3, 0);
                             tag.Position = new Point3d(tagX, tagY + textHeight3, 0);
@@ -270,7 +270,7 @@ namespace acad_mivovo.Sandwich
                                 uValue.Verifiable = false;
                                 uValue.Preset = true;
 
-                                uValue.TextStyleId = txtStyle1;
+                                uValue.TextStyleId = txtStyleId;
                                 uValue.LayerId = sandwichTagLayerId;
 
                                 Point3d uValuePoint = new Point3d();
@@ -305,7 +305,7 @@ namespace acad_mivovo.Sandwich
                             totalWidth.Verifiable = false;
                             totalWidth.Preset = true;
 
-                            totalWidth.TextStyleId = txtStyle1;
+                            totalWidth.TextStyleId = txtStyleId;
                             totalWidth.LayerId = sandwichTagLayerId;
 
                             Point3d totalWidthPoint = new Point3d();
@@ -349,7 +349,7 @@ namespace acad_mivovo.Sandwich
 
                         for (int i = 0; i < materials.Count; i++)
                         {
-                            using (Line legendLine = new Line(new Point3d(0 + tagX, position, 0), new Point3d(0 + tagX + textHeight1, position, 0)))
+                            using (Line legendLine = new Line(new Point3d(tagX, position, 0), new Point3d(tagX + textHeight1, position, 0)))
                             {
                                 legendLine.LayerId = sandwichTagLayerId;
                                 sandwichBlock.AppendEntity(legendLine);
@@ -360,8 +360,8 @@ namespace acad_mivovo.Sandwich
                             {
                                 materialName.Contents = materials[i].Name;
                                 materialName.Attachment = AttachmentPoint.MiddleLeft;
-                                materialName.Location = new Point3d(0 + tagX + textHeight1 + textHeight1 / 2, position, 0);
-                                materialName.TextStyleId = txtStyle1;
+                                materialName.Location = new Point3d(tagX + textHeight1 + textHeight1 / 2, position, 0);
+                                materialName.TextStyleId = txtStyleId;
                                 materialName.TextHeight = textHeight1;
                                 materialName.LayerId = sandwichTagLayerId;
 
@@ -394,7 +394,7 @@ namespace acad_mivovo.Sandwich
                                     // The right-aligned thickness column lines up with the widest
                                     // name estimate, which is already scaled by Scale.
                                     materialWidth.Location = new Point3d(maxWidthNameLength + tagX + textHeight1 + textHeight1 / 2, position, 0);
-                                    materialWidth.TextStyleId = txtStyle1;
+                                    materialWidth.TextStyleId = txtStyleId;
                                     materialWidth.TextHeight = textHeight1;
                                     materialWidth.LayerId = sandwichTagLayerId;
 
@@ -446,7 +446,7 @@ namespace acad_mivovo.Sandwich
                                             AttributeReference ar = new AttributeReference();
                                             ar.SetAttributeFromBlock(ad, br.BlockTransform);
                                             ar.TextString = ad.TextString;
-                                            ar.TextStyleId = txtStyle1;
+                                            ar.TextStyleId = txtStyleId;
                                             ObjectId arId = br.AttributeCollection.AppendAttribute(ar);
 
                                             tr.AddNewlyCreatedDBObject(ar, true);

@@ -54,11 +54,11 @@ namespace acad_mivovo.Setting
 			// match "1:50" first.
 			cbbScale.SelectedItem = scales.Where(x => x.Contains(settings.Scale.ToString())).FirstOrDefault();
 
-			double[] tmp = new double[] { 1, 0.9, 0.8, 0.7, 0.6 };
-			cbbWidthFactor.DataSource = tmp;
+			double[] widthFactors = new double[] { 1, 0.9, 0.8, 0.7, 0.6 };
+			cbbWidthFactor.DataSource = widthFactors;
 			// Exact double comparison works because stored values come from this same list; any
 			// other stored value leaves the default selection.
-			cbbWidthFactor.SelectedItem = tmp.Where(x => x == settings.WidthFactor).FirstOrDefault();
+			cbbWidthFactor.SelectedItem = widthFactors.Where(x => x == settings.WidthFactor).FirstOrDefault();
 
 			chbRoomName.Checked = settings.RName;
 			chbRoomArea.Checked = settings.RArea;
@@ -77,11 +77,10 @@ namespace acad_mivovo.Setting
 			fonts = new List<string>();
 			using (System.Drawing.Text.InstalledFontCollection ifc = new System.Drawing.Text.InstalledFontCollection())
 			{
-				var ff = ifc.Families;
-				int countFF = ff.Length;
-				for (int i = 0; i < countFF; i++)
+				var families = ifc.Families;
+				for (int i = 0; i < families.Length; i++)
 				{
-					fonts.Add(ff[i].Name);
+					fonts.Add(families[i].Name);
 				}
 			}
 		}

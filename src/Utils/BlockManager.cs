@@ -15,7 +15,7 @@ namespace acad_mivovo.Utils
 		/// <summary>
 		/// Create block attribute
 		/// </summary>
-		public void CreateAttribute(BlockTableRecord blokDef, Point3d alignmentPoint, BlockAttribute blockAttr, ObjectId layerId, ObjectId textStyleId)
+		public void CreateAttribute(BlockTableRecord blockDef, Point3d alignmentPoint, BlockAttribute blockAttr, ObjectId layerId, ObjectId textStyleId)
 		{
 			using (AttributeDefinition attDef = new AttributeDefinition())
 			{
@@ -48,7 +48,7 @@ namespace acad_mivovo.Utils
 				// A width factor of zero is treated as unset and replaced by 1.
 				attDef.WidthFactor = blockAttr.WidthFactor == 0 ? 1 : blockAttr.WidthFactor;
 
-				blokDef.AppendEntity(attDef);
+				blockDef.AppendEntity(attDef);
 			}
 		}
 
@@ -83,14 +83,14 @@ namespace acad_mivovo.Utils
 						br.ScaleFactors = new Scale3d(br.UnitFactor);
 					}
 
-					var bradpairs = new Dictionary<ObjectId, ObjectId>();
+					var attMap = new Dictionary<ObjectId, ObjectId>();
 
 					// Next, we add any attributes present in the current block definition
 					if (btr.HasAttributeDefinitions)
 					{
-						foreach (ObjectId brid in btr)
+						foreach (ObjectId id in btr)
 						{
-							DBObject dbObj = tx.GetObject(brid, OpenMode.ForRead) as DBObject;
+							DBObject dbObj = tx.GetObject(id, OpenMode.ForRead);
 							AttributeDefinition att = dbObj as AttributeDefinition;
 
 							// Constant attributes are drawn from the definition and need no
@@ -114,14 +114,14 @@ namespace acad_mivovo.Utils
 
 								// Add the pairs of (<Attribute Reference>, <Corresponding Attribute Definition Id>)
 								// to the dictionary
-								bradpairs.Add(newId, att.ObjectId);
+								attMap.Add(newId, att.ObjectId);
 							}
 						}
 					}
 
-					BlockEntityJig brjig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, tx, br, bradpairs);
+					BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, tx, br, attMap);
 
-					if (brjig.Run() != PromptStatus.OK)
+					if (jig.Run() != PromptStatus.OK)
 						return false;
 				}
 			}
